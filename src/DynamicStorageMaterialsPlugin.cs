@@ -192,6 +192,7 @@ namespace DynamicStorageMaterials
             MaterialPreferredStyle.Bind(Config);
             MaterialQuickBuild.Bind(Config);
             MaterialEffectsPreference.Bind(Config);
+            MaterialAppearanceReset.Bind(Config);
             BindAppearanceEditorSettings();
             MaterialPileConfiguration.Bind(Config);
             BindDebugSettings();
@@ -403,6 +404,9 @@ namespace DynamicStorageMaterials
         }
         internal static int ParsePileLooksFullSlots(string value)
         {
+            // A slot count worked out from a percentage (e.g. "5 slots") is used as it is.
+            string text = (value ?? "").Trim();
+            if (text.EndsWith(" slots", StringComparison.OrdinalIgnoreCase) && int.TryParse(text.Substring(0, text.Length - 6), NumberStyles.None, CultureInfo.InvariantCulture, out int slots) && slots > 0) return slots;
             string choice = NormalizePileLooksFullAt(value);
             if(choice=="Always Full") return -1;
             if(choice=="10 slots") return 10;
@@ -457,6 +461,8 @@ namespace DynamicStorageMaterials
             catch (Exception ex) { Logger.LogError("Placement cycle debug refresh failed: " + ex.GetBaseException().Message); }
             try { MaterialQuickBuild.Tick(); }
             catch (Exception ex) { Logger.LogError("Quick storage build: " + ex.GetBaseException().Message); }
+            try { MaterialAppearanceReset.Tick(); }
+            catch (Exception ex) { Logger.LogError("Appearance reset: " + ex.GetBaseException().Message); }
             // Preset synchronisation is throttled to about ten times a second on unscaled time, so
             // it keeps running while the game is paused.
             if (Time.unscaledTime >= nextPresetConfigSync)

@@ -669,7 +669,7 @@ namespace DynamicStorageMaterials
                         body.min.y + bodySize.y * 0.5f + state.HeightOffset,
                         body.center.z * state.PropScale), bodySize);
                     containerMask.Apply(transform, sources, MaterialContainerVisualOptions.MaskBounds(maskBounds, state.MaskFootprint),
-                        state.Rotation, state.MaskStrength, state.Style == "Barrel");
+                        state.Rotation, state.MaskStrength, state.Style == "Barrel", false);
                     if (containerMask.Warning.Length > 0) VisualWarning = containerMask.Warning;
                     Mesh? fillMesh;
                     Material? fillMaterial;

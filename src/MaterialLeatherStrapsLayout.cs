@@ -72,7 +72,7 @@ internal static class MaterialLeatherStrapsLayout
         // Pile uses the shared pyramid layout.
         if(style=="Pile") return MaterialNeatPyramid.Build(model,holder,tuning,out stages,out diagnostic,false,false);
         // The extra half turn matches the measurement pose to the inward-facing default.
-        Quaternion tilt=ModelTuning.Rotation(tuning,model.name,0)*Quaternion.Euler(0f,180f,0f);
+        Quaternion tilt=ModelTuning.Rotation(tuning,model.name,0,0f)*Quaternion.Euler(0f,180f,0f);
         Bounds geometry=template.MeasureGeometry(tilt);
         // Spacing is at least 0.03; depth is widened by 1.8 against 1.15 across, e.g. a size of
         // 0.1 by 0.05 gives max(0.115, 0.09) = 0.115.
@@ -104,7 +104,7 @@ internal static class MaterialLeatherStrapsLayout
         stages=new(); diagnostic="";
         MaterialFabricTemplate? cells=MaterialFabricTemplate.Capture(model);
         if(cells==null) { diagnostic="Native strap model unavailable; stored items remain accessible."; return false; }
-        Bounds geometry=cells.MeasureGeometry(ModelTuning.Rotation(tuning,model.name,0));
+        Bounds geometry=cells.MeasureGeometry(ModelTuning.Rotation(tuning,model.name,0,0f));
         // Ring spacing is 74% of the widest horizontal extent, at least 0.03.
         float radius=Mathf.Max(0.030f,Mathf.Max(geometry.size.x,geometry.size.z)*0.74f);
         // Inner ring order alternates opposite sides so partial fills stay balanced: 0°, 180°,

@@ -34,10 +34,10 @@ namespace DynamicStorageMaterials
             if (layout == "Stacked wolf fangs") return MaterialFangPile.Build(model, holder, tuning, out stages, out diagnostic);
             if (layout == "Inward strap rolls") return MaterialLeatherStrapsLayout.Build(model, holder, tuning, style, out stages, out diagnostic);
             if (layout == Jute && style != "Barrel") return MaterialFabricStack.Build(model, holder, null, tuning, out stages, out diagnostic);
-            if (layout == Scales && style == "Pile") return MaterialNeatPyramid.Build(model, holder, tuning, out stages, out diagnostic, triple: false, sparse: true);
-            if (layout == Shells && style == "Pile") return MaterialNeatPyramid.Build(model, holder, tuning, out stages, out diagnostic, triple: false, sparse: false);
+            if (layout == Scales && style == "Pile") return MaterialNeatPyramid.Build(model, holder, tuning, out stages, out diagnostic, rectangular: false, square: true);
+            if (layout == Shells && style == "Pile") return MaterialNeatPyramid.Build(model, holder, tuning, out stages, out diagnostic, rectangular: false, square: false);
             // Straps always use the neat pyramid, whatever the style.
-            if (layout == Straps) return MaterialNeatPyramid.Build(model, holder, tuning, out stages, out diagnostic, triple: false, sparse: false);
+            if (layout == Straps) return MaterialNeatPyramid.Build(model, holder, tuning, out stages, out diagnostic, rectangular: false, square: false);
             // Shells were routed to the pyramid for Pile just above, so this branch only sees
             // Crate or Barrel.
             if (layout == Shells && style != "Pile") return MaterialCarapaceLayout.Build(model, holder, tuning, style, out stages, out diagnostic);

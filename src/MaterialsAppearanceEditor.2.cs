@@ -13,7 +13,7 @@ namespace DynamicStorageMaterials
       // Only barrel-backed storage in Pile style with the ordered log stack layout and a log item
       // gets these controls. The branch pile item is excluded even though it passes the other
       // checks.
-      if (!barrel || storage.Assignment == "ZenlenixBranch" || barrelDraft.Style != "Pile" || barrelDraft.Layout != "Ordered log stack" || Array.IndexOf(MaterialExpansionCatalog.LogItems, storage.Assignment) < 0) return;
+      if (!barrel || storage.Assignment == "BarkaBranch" || barrelDraft.Style != "Pile" || barrelDraft.Layout != "Ordered log stack" || Array.IndexOf(MaterialExpansionCatalog.LogItems, storage.Assignment) < 0) return;
       string id = storage.Assignment;
       AppearanceSnapshot defaults = MaterialPileDisplay.Defaults(id);
       // across and rows are lambdas so every read re-resolves against the live draft and the
@@ -207,7 +207,7 @@ namespace DynamicStorageMaterials
     {
       PileAppearancePreset fallback = GenericRewindPreset();
       bool dedicated = MaterialSpecialItemPreview.Supports(storage.Assignment);
-      bool branchPile = storage.Assignment == "ZenlenixBranch";
+      bool branchPile = storage.Assignment == "BarkaBranch";
       bool nativeBone = MaterialNativeBoneStack.Applies(storage.Assignment, barrelDraft.Model);
       // Dedicated previews get no layout choice. A native bone stack offers only its fixed layout,
       // and its setter ignores input so the draft layout stays untouched.

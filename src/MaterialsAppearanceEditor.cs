@@ -308,7 +308,7 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
     if (!MaterialsEditorRules.ShowPresets(presets.Length)) return;
     if (!presets.Any(p => p.Name == (barrel ? barrelDraft.Preset : legacyDraft.Preset))) Help("Current appearance: custom.", 28);
     Choice("Pile preset", [.. presets.Select(p => p.Name)], () => barrel ? barrelDraft.Preset : legacyDraft.Preset,
-      value => { if (barrel) SetGenericPreset(value); else SetLegacyPreset(value); }, presets.First().Name, false, hideWhenSingle: false);
+      value => { if (barrel) SetGenericPreset(value); else SetLegacyPreset(value); }, presets.First().Name, false, includeCurrent: false);
   }
   private void BuildBasicAppearance()
   {
