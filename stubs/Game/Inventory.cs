@@ -20,7 +20,6 @@ public partial class Inventory
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     /// <summary>The live list of stacks (not a copy).</summary>
@@ -31,7 +30,6 @@ public partial class Inventory
     public float SlotsUsedPercentage() => m_width * m_height == 0 ? 0f : (float)m_inventory.Count / (m_width * m_height) * 100f;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int CountItems(string name, int quality = -1) => m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     private bool InGrid(ItemDrop.ItemData i) => i.m_gridPos.x >= 0 && i.m_gridPos.y >= 0 && i.m_gridPos.x < m_width && i.m_gridPos.y < m_height;
 
     /// <summary>The first free cell, row by row from the top row (row 0 is a player's hotbar); (-1, -1) when full.</summary>

@@ -40,18 +40,11 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
-            public bool m_teleportable = true;
             public Sprite[] m_icons = new Sprite[0];
             public PieceTable m_buildPieces;
         }
 
-        public enum ItemType
-        {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15,
-            Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24
-        }
+        public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Trophy = 13, Misc = 16, Tool = 19 }
 
         public ItemData Clone()
         {
@@ -61,8 +54,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
 
         public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
-        public float GetWeight() => m_shared.m_weight * m_stack;
-        public bool IsEquipable() => m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Misc && m_shared.m_itemType != ItemType.Trophy;
 
         /// <summary>Writes this item's own data (everything but the prefab) in the current layout.</summary>
         public void Save(ZPackage pkg)
@@ -167,15 +158,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 public partial class Recipe : UnityEngine.Object
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
-    public CraftingStation m_craftingStation;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-}
-
-public partial class CraftingStation : MonoBehaviour
-{
-    public string m_name = "";
 }
 
 public partial class ObjectDB : MonoBehaviour

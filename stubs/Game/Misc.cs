@@ -27,7 +27,6 @@ public static class Utils
         return space > 0 ? name.Substring(0, space) : name;
     }
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
-    public static float DistanceXZ(Vector3 a, Vector3 b) { float dx = a.x - b.x, dz = a.z - b.z; return Mathf.Sqrt(dx * dx + dz * dz); }
 }
 
 public interface Hoverable

@@ -37,7 +37,6 @@ public partial class ZNet : MonoBehaviour
     public bool LocalPlayerIsAdminOrHost() => m_isServer || m_localAdmin;
     public long GetUID() => m_uid;
     public long GetWorldUID() => m_worldUID;
-    public List<ZNetPeer> GetPeers() => m_peers.ToList();
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
 }
@@ -54,13 +53,9 @@ public partial class ZRoutedRpc
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, (T)pkg.ReadObject(typeof(T)));
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, (T)pkg.ReadObject(typeof(T)), (U)pkg.ReadObject(typeof(U)));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>The server's peer id: this process while hosting; an absent server while acting as a plain client.</summary>
     public long GetServerPeerID() => ZNet.instance == null || ZNet.instance.IsServer() ? m_id : m_id + 1L;
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
@@ -80,7 +75,6 @@ public partial class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
     internal static ZDO m_initZDO;
     public bool m_persistent;
-    public bool m_distant;
     private ZDO m_zdo;
     private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
 
@@ -138,7 +132,6 @@ public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -152,7 +145,7 @@ public partial class ZNetScene : MonoBehaviour
     {
         if (m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab) return prefab;
         m_namedPrefabs.Clear();
-        foreach (GameObject candidate in m_prefabs.Concat(m_nonNetViewPrefabs))
+        foreach (GameObject candidate in m_prefabs)
             if (candidate) m_namedPrefabs[candidate.name.GetStableHashCode()] = candidate;
         return m_namedPrefabs.TryGetValue(hash, out prefab) ? prefab : null;
     }
@@ -162,7 +155,6 @@ public partial class ZNetScene : MonoBehaviour
     public List<ZNetView> GetInstances() => m_instances.Values.Where(v => v).ToList();
 
     public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view ? view.gameObject : null;
-    public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
 
     /// <summary>Removes an object from the world: its ZDO is dropped, then the object is destroyed.</summary>
     public void Destroy(GameObject go)

@@ -16,17 +16,14 @@ public partial class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     public string m_name = "";
     public string m_description = "";
     public Sprite m_icon;
     public PieceCategory m_category;
-    public bool m_enabled = true;
     public bool m_canBeRemoved = true;
     public Requirement[] m_resources = new Requirement[0];
-    public EffectList m_placeEffect = new EffectList();
     private ZNetView m_nview;
     private long m_creator;
 
@@ -53,7 +50,6 @@ public partial class Piece : MonoBehaviour
 
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
-    public bool IsCreator() => Player.m_localPlayer && m_creator == Player.m_localPlayer.GetPlayerID();
 
     /// <summary>Gives back the recoverable resources: into the local player's inventory while it has room, the rest dropped at the piece.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -149,12 +145,10 @@ public partial class EffectList
     }
 }
 
+/// <summary>What hit a piece (removal with the hammer passes none).</summary>
 public partial class HitData
 {
-    public float m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
-    public ZDOID m_attacker;
 }
 
 /// <summary>Breaks an object into pieces when it is destroyed (its fragments are not simulated here).</summary>
@@ -178,7 +172,6 @@ public partial class WearNTear : MonoBehaviour
     public float m_health = 100f;
     public bool m_autoCreateFragments = true;
     public EffectList m_destroyedEffect = new EffectList();
-    public EffectList m_hitEffect = new EffectList();
     public Action m_onDestroyed;
     private ZNetView m_nview;
     private Piece m_piece;
@@ -187,11 +180,7 @@ public partial class WearNTear : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
-        if (m_nview && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_health, -1f) < 0f && m_nview.IsOwner())
-            m_nview.GetZDO().Set(ZDOVars.s_health, m_health);
     }
-
-    public float GetHealthPercentage() => m_nview && m_nview.IsValid() ? Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health) : 1f;
 
     /// <summary>Removal with the hammer: the piece is destroyed, giving back its resources unless blockDrop.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

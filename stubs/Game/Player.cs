@@ -5,7 +5,6 @@ using UnityEngine;
 
 public partial class Character : MonoBehaviour
 {
-    public string m_name = "";
     protected bool m_dead;
     public bool IsDead() => m_dead;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
@@ -50,7 +49,6 @@ public partial class Player : Humanoid
 
     internal void SetPlayerID(long id) => m_playerID = id;
     public long GetPlayerID() => m_playerID;
-    public string GetPlayerName() => m_name;
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -63,7 +61,6 @@ public partial class Player : Humanoid
     public GameObject GetLastPlaced() => m_lastPlaced;
 
     public bool InPlaceMode() => m_buildPieces != null;
-    public PieceTable GetBuildPieces() => m_buildPieces;
     public Piece GetSelectedPiece() => m_buildPieces ? m_buildPieces.GetSelectedPiece() : null;
 
     /// <summary>Enters build mode with the given table (null leaves it).</summary>
@@ -127,7 +124,6 @@ public partial class Player : Humanoid
             foreach (Piece.Requirement requirement in piece.m_resources)
                 if (requirement != null && requirement.m_resItem)
                     m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.m_amount);
-        component?.m_placeEffect?.Create(pos, rot, placed.transform);
         m_lastPlaced = placed;
     }
 

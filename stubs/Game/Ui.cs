@@ -55,7 +55,6 @@ public partial class Terminal : MonoBehaviour
         public string Command, Description;
         public bool IsCheat, IsNetwork, OnlyServer, IsSecret, AllowInDevBuild, OnlyClient, RemoteCommand, OnlyAdmin, AlwaysRefreshTabOptions;
         private readonly ConsoleEvent m_action;
-        private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
 
         /// <summary>Registers the command under its name (a later registration of the same name replaces it).</summary>
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
@@ -64,18 +63,18 @@ public partial class Terminal : MonoBehaviour
         {
             Command = command.ToLowerInvariant(); Description = description; m_action = action;
             IsCheat = isCheat; IsNetwork = isNetwork; OnlyServer = onlyServer; IsSecret = isSecret; AllowInDevBuild = allowInDevBuild;
-            OnlyClient = onlyClient; m_tabOptionsFetcher = optionsFetcher; AlwaysRefreshTabOptions = alwaysRefreshTabOptions;
+            OnlyClient = onlyClient; AlwaysRefreshTabOptions = alwaysRefreshTabOptions;
             RemoteCommand = remoteCommand; OnlyAdmin = onlyAdmin;
             commands[Command] = this;
         }
 
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke() ?? new List<string>();
         public void RunAction(ConsoleEventArgs args) => m_action?.Invoke(args);
     }
 
     public void AddString(string text) => m_output.Add(text);
 
-    /// <summary>Runs a typed line: the first word names the command, the line's words are its Args.</summary>
+    /// <summary>Runs a typed line: the first word names the command, the line's words are its Args. Cheats stay off;
+    /// the other flags are only held, so a command's own code decides who may use it.</summary>
     public void TryRunCommand(string text)
     {
         var args = new ConsoleEventArgs(text ?? "", this);
@@ -126,10 +125,8 @@ public partial class MessageHud : MonoBehaviour
 public partial class Hud : MonoBehaviour
 {
     public static Hud instance;
-    public bool m_userHidden;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
-    public static bool IsUserHidden() => instance && instance.m_userHidden;
 }
 
 public partial class Menu : MonoBehaviour

@@ -5,11 +5,10 @@ using UnityEngine;
 
 public static class ZDOVars
 {
-    public static readonly int s_items = "items".GetStableHashCode();
-    public static readonly int s_inUse = "InUse".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_itemData = "itemData".GetStableHashCode();
+    public static readonly int s_items = ZDO.Key("items");
+    public static readonly int s_inUse = ZDO.Key("InUse");
+    public static readonly int s_creator = ZDO.Key("creator");
+    public static readonly int s_itemData = ZDO.Key("itemData");
 }
 
 public partial class ZDO
@@ -41,7 +40,6 @@ public partial class ZDO
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
     public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && ZNet.instance != null && m_owner == ZNet.instance.GetUID();
 
     private void Store<T>(Dictionary<int, T> map, int hash, T value)
@@ -52,14 +50,14 @@ public partial class ZDO
     }
     private static T Fetch<T>(Dictionary<int, T> map, int hash, T defaultValue) => map.TryGetValue(hash, out T value) ? value : defaultValue;
 
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, int value) => Set(Key(name), value);
+    public void Set(string name, long value) => Set(Key(name), value);
+    public void Set(string name, float value) => Set(Key(name), value);
+    public void Set(string name, bool value) => Set(Key(name), value);
+    public void Set(string name, string value) => Set(Key(name), value);
+    public void Set(string name, Vector3 value) => Set(Key(name), value);
+    public void Set(string name, Quaternion value) => Set(Key(name), value);
+    public void Set(string name, byte[] value) => Set(Key(name), value);
     public void Set(int hash, int value) => Store(m_ints, hash, value);
     public void Set(int hash, long value) => Store(m_longs, hash, value);
     public void Set(int hash, float value) => Store(m_floats, hash, value);
@@ -74,14 +72,14 @@ public partial class ZDO
         DataRevision++;
     }
 
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
+    public int GetInt(string name, int defaultValue = 0) => GetInt(Key(name), defaultValue);
+    public long GetLong(string name, long defaultValue = 0L) => GetLong(Key(name), defaultValue);
+    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(Key(name), defaultValue);
+    public bool GetBool(string name, bool defaultValue = false) => GetBool(Key(name), defaultValue);
+    public string GetString(string name, string defaultValue = "") => GetString(Key(name), defaultValue);
+    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(Key(name), defaultValue);
+    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(Key(name), defaultValue);
+    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(Key(name), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Fetch(m_ints, hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Fetch(m_longs, hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Fetch(m_floats, hash, defaultValue);
@@ -91,17 +89,19 @@ public partial class ZDO
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Fetch(m_quats, hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out byte[] value) && value != null ? (byte[])value.Clone() : defaultValue;
 
-    /// <summary>Every stored value as "hash=value" text (hash keys; the host prints them beside the names it knows).</summary>
-    public IEnumerable<KeyValuePair<int, object>> GetAllValues()
+    /// <summary>Every stored value by key name (the name a key was last set or read by; "#hash" when none is known), for the host to print.</summary>
+    public IEnumerable<KeyValuePair<string, object>> GetAllValues()
     {
-        foreach (var p in m_ints) yield return new KeyValuePair<int, object>(p.Key, p.Value);
-        foreach (var p in m_longs) yield return new KeyValuePair<int, object>(p.Key, p.Value);
-        foreach (var p in m_floats) yield return new KeyValuePair<int, object>(p.Key, p.Value);
-        foreach (var p in m_strings) yield return new KeyValuePair<int, object>(p.Key, p.Value);
-        foreach (var p in m_vec3) yield return new KeyValuePair<int, object>(p.Key, p.Value);
-        foreach (var p in m_quats) yield return new KeyValuePair<int, object>(p.Key, p.Value);
-        foreach (var p in m_bytes) yield return new KeyValuePair<int, object>(p.Key, p.Value);
+        var all = m_ints.Select(p => (p.Key, (object)p.Value)).Concat(m_longs.Select(p => (p.Key, (object)p.Value)))
+            .Concat(m_floats.Select(p => (p.Key, (object)p.Value))).Concat(m_strings.Select(p => (p.Key, (object)p.Value)))
+            .Concat(m_vec3.Select(p => (p.Key, (object)p.Value))).Concat(m_quats.Select(p => (p.Key, (object)p.Value)))
+            .Concat(m_bytes.Select(p => (p.Key, (object)p.Value)));
+        return all.Select(p => new KeyValuePair<string, object>(KeyName(p.Key), p.Item2)).OrderBy(p => p.Key, System.StringComparer.Ordinal);
     }
+
+    private static readonly Dictionary<int, string> s_keyNames = new Dictionary<int, string>();
+    internal static int Key(string name) { int hash = name.GetStableHashCode(); s_keyNames[hash] = name; return hash; }
+    public static string KeyName(int hash) => s_keyNames.TryGetValue(hash, out string name) ? name : "#" + hash;
 
     internal void Save(ZPackage pkg)
     {
@@ -154,7 +154,6 @@ public partial class ZDOMan
 
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     public void DestroyZDO(ZDO zdo) { if (zdo != null) m_objectsByID.Remove(zdo.m_uid); }
-    public List<ZDO> GetAllZDOs() => m_objectsByID.Values.ToList();
 
     /// <summary>Writes every persistent ZDO (the world save).</summary>
     public byte[] SaveWorld()

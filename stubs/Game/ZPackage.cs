@@ -62,14 +62,10 @@ public partial class ZPackage
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
-    public void Write(short data) => m_writer.Write(data);
     public void Write(ushort data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
-    public void Write(byte data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
     public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
@@ -80,14 +76,10 @@ public partial class ZPackage
 
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
-    public short ReadShort() => m_reader.ReadInt16();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public byte ReadByte() => m_reader.ReadByte();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() { int count = m_reader.ReadInt32(); return m_reader.ReadBytes(count); }
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
@@ -112,7 +104,6 @@ public partial class ZPackage
             case uint v: Write(v); break;
             case long v: Write(v); break;
             case float v: Write(v); break;
-            case double v: Write(v); break;
             case bool v: Write(v); break;
             case string v: Write(v); break;
             case byte[] v: Write(v); break;
@@ -130,7 +121,6 @@ public partial class ZPackage
         if (type == typeof(uint)) return ReadUInt();
         if (type == typeof(long)) return ReadLong();
         if (type == typeof(float)) return ReadSingle();
-        if (type == typeof(double)) return ReadDouble();
         if (type == typeof(bool)) return ReadBool();
         if (type == typeof(string)) return ReadString();
         if (type == typeof(byte[])) return ReadByteArray();

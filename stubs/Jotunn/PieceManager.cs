@@ -27,7 +27,8 @@ namespace Jotunn.Managers
 
         /// <summary>
         /// Registers the piece's prefab and puts it into its piece table now if the table exists
-        /// (otherwise when pieces are registered). False for an invalid piece or a name already added.
+        /// (otherwise when pieces are registered). False for an invalid piece or a name already added
+        /// (pieces whose prefab was destroyed no longer count).
         /// </summary>
         public bool AddPiece(CustomPiece customPiece)
         {
@@ -36,7 +37,8 @@ namespace Jotunn.Managers
                 Logger.LogWarning("Custom piece " + customPiece + " is not valid.");
                 return false;
             }
-            if (pieces.Any(p => p.PiecePrefab && p.PiecePrefab.name == customPiece.PiecePrefab.name))
+            pieces.RemoveAll(p => !p.PiecePrefab);
+            if (pieces.Any(p => p.PiecePrefab.name == customPiece.PiecePrefab.name))
             {
                 Logger.LogWarning("Custom piece " + customPiece + " already added.");
                 return false;

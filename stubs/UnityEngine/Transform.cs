@@ -16,9 +16,9 @@ namespace UnityEngine
 
         protected Transform() { }
 
-        public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; } }
-        public Quaternion localRotation { get => m_localRotation; set { m_localRotation = value.Normalized(); } }
-        public Vector3 localScale { get => m_localScale; set { m_localScale = value; } }
+        public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
+        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.Normalized(); }
+        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
 
         public Vector3 position
         {
