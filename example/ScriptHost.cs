@@ -137,8 +137,10 @@ public sealed class ScriptHost
         Inventory to = grid.GetInventory();
         ItemDrop.ItemData same = to.GetAllItems().FirstOrDefault(i => i.m_shared.m_name == item.m_shared.m_name && i.m_stack < i.m_shared.m_maxStackSize);
         Vector2i cell = same != null ? same.m_gridPos : to.FindEmptySlot();
-        bool moved = grid.DropItem(from, item, amount < 0 ? item.m_stack : Mathf.Min(amount, item.m_stack), cell);
-        Print((moved ? "moved " : "refused ") + itemId);
+        int before = to.CountItems(item.m_shared.m_name);
+        grid.DropItem(from, item, amount < 0 ? item.m_stack : Mathf.Min(amount, item.m_stack), cell);
+        int moved = to.CountItems(item.m_shared.m_name) - before;
+        Print(moved > 0 ? "moved " + moved + " " + itemId : "refused " + itemId);
     }
 
     private static string HoverText(GameObject go)
