@@ -88,6 +88,7 @@ public sealed class ScriptHost
             case "click": Click(rest); return true;
             case "set": SetControl(rest); return true;
             case "remove": Remove(w[1]); return true;
+            case "saved": Saved(w[1], w[2], Int(w, 3)); return true;
             case "save": GameHost.SaveWorld(); Print("world saved"); return true;
             case "reload": GameHost.ReloadWorld(); Print("world reloaded"); return true;
             case "client": GameHost.SetClient(true); Print("acting as a client"); return true;
@@ -107,7 +108,7 @@ public sealed class ScriptHost
     /// <summary>The placed piece the script named, found again through its ZDO after a reload.</summary>
     public GameObject Piece(string name)
     {
-        GameObject go = pieces.TryGetValue(name, out ZDO zdo) ? ZNetScene.instance.FindInstance(zdo) : null;
+        GameObject go = pieces.TryGetValue(name, out ZDO zdo) ? ZNetScene.instance.FindInstance(ZDOMan.instance.GetZDO(zdo.m_uid)) : null;
         return go ? go : throw new ArgumentException("no placed piece named " + name);
     }
 
@@ -261,9 +262,12 @@ public sealed class ScriptHost
         if (hash > 0 && nth > 0) label = label.Substring(0, hash);
         var found = Open().Select(t => t.GetComponent<T>()).Where(c => c && Caption(c) == label).ToList();
         if (found.Count >= nth) return found[nth - 1];
-        // A control without a caption is found by the label beside it in its row.
+        // A control without a caption is found by the label beside it in its row: the first such
+        // control after the label, so a row with several labelled controls reaches each one.
         var beside = Open().Select(t => t.GetComponent<Text>()).Where(x => x && x.text == label && x.transform.parent)
-            .Select(x => x.transform.parent.GetComponentInChildren<T>()).Where(c => c).ToList();
+            .Select(x => Enumerable.Range(x.transform.GetSiblingIndex() + 1, x.transform.parent.childCount - x.transform.GetSiblingIndex() - 1)
+                .Select(i => x.transform.parent.GetChild(i).GetComponentInChildren<T>()).FirstOrDefault(c => c) ?? x.transform.parent.GetComponentInChildren<T>())
+            .Where(c => c).ToList();
         return beside.Count >= nth ? beside[nth - 1] : throw new ArgumentException("no control labelled " + label);
     }
 
@@ -301,6 +305,19 @@ public sealed class ScriptHost
             default: throw new ArgumentException("no slider, field or dropdown labelled " + label);
         }
         Print(label + " set to " + value);
+    }
+
+    // saved NAME ITEM N: writes the piece's saved contents (ZDO "items") as one stack of ITEM, an id the game may not know
+    private void Saved(string name, string itemId, int stack)
+    {
+        GameObject go = Piece(name);
+        var pkg = new ZPackage();
+        pkg.Write((int)ItemDrop.ItemData.CurrentVersion);
+        pkg.Write((ushort)1);
+        pkg.Write(itemId.GetStableHashCode());
+        new ItemDrop.ItemData { m_stack = stack }.Save(pkg);
+        go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
+        Print("saved contents of " + name + " written: " + itemId + " x" + stack);
     }
 
     private void Remove(string name)

@@ -21,6 +21,9 @@ public abstract class Harness : IDisposable
         directory = Path.Combine(Path.GetTempPath(), "dsm-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(directory);
         Directory.SetCurrentDirectory(directory);
+        // The game loads the plug-in once per process; here each test loads it again, after the
+        // previous one removed its patches, so the once-only capacity hooks are let to install again.
+        typeof(DynamicStorageMaterials.ForgeStorageCapacityPatches).GetField("installed", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
         Host = new ScriptHost(Output);
         Host.Start();
     }
