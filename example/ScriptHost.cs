@@ -18,7 +18,7 @@ public sealed class ScriptHost
 {
     public const string PluginTypeName = "DynamicStorageMaterials.DynamicStorageMaterialsPlugin, DynamicStorageMaterials";
     private readonly TextWriter output;
-    private readonly Dictionary<string, ZDO> pieces = new Dictionary<string, ZDO>(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, ZDOID> pieces = new Dictionary<string, ZDOID>(StringComparer.OrdinalIgnoreCase);
     public BaseUnityPlugin Plugin { get; private set; }
 
     public ScriptHost(TextWriter output) { this.output = output; }
@@ -108,7 +108,7 @@ public sealed class ScriptHost
     /// <summary>The placed piece the script named, found again through its ZDO after a reload.</summary>
     public GameObject Piece(string name)
     {
-        GameObject go = pieces.TryGetValue(name, out ZDO zdo) ? ZNetScene.instance.FindInstance(ZDOMan.instance.GetZDO(zdo.m_uid)) : null;
+        GameObject go = pieces.TryGetValue(name, out ZDOID id) ? ZNetScene.instance.FindInstance(ZDOMan.instance.GetZDO(id)) : null;
         return go ? go : throw new ArgumentException("no placed piece named " + name);
     }
 
@@ -120,7 +120,7 @@ public sealed class ScriptHost
         Vector3 at = w.Length > 3 && named != 2 ? new Vector3(Float(w[2]), 0f, Float(w[3])) : new Vector3(pieces.Count * 3f, 0f, 3f);
         GameObject go = GameHost.Place(w[1], at);
         if (!go) { Print("not placed: " + w[1]); return; }
-        pieces[name] = go.GetComponent<ZNetView>().GetZDO();
+        pieces[name] = go.GetComponent<ZNetView>().GetZDO().m_uid;
         Print("placed " + name + " (" + w[1] + ") at " + at.x.ToString(CultureInfo.InvariantCulture) + " " + at.z.ToString(CultureInfo.InvariantCulture));
     }
 

@@ -178,7 +178,6 @@ internal static class UiFactory
         templateRect.anchoredPosition = new Vector2(0f, -2f);
         templateRect.sizeDelta = new Vector2(0f, 220f);
         RectTransform viewport = Stretch(Empty("Viewport", template.transform, Vector2.zero, 0f, 0f), 0f, 0f, 12f, 0f);
-        viewport.gameObject.AddComponent<RectMask2D>();
         RectTransform list = TopStretch(Empty("Content", viewport, Vector2.zero, 0f, 0f), 30f);
         GameObject option = Empty("Item", list, Vector2.zero, 0f, 30f);
         RectTransform optionRect = option.GetComponent<RectTransform>();
@@ -194,14 +193,7 @@ internal static class UiFactory
         Toggle optionToggle = option.AddComponent<Toggle>();
         optionToggle.targetGraphic = optionBackground;
         optionToggle.graphic = optionCheck;
-        ScrollRect scroll = template.AddComponent<ScrollRect>();
-        scroll.content = list;
-        scroll.viewport = viewport;
-        scroll.horizontal = false;
-        scroll.vertical = true;
-        scroll.verticalScrollbar = VerticalScrollbar(template.transform);
-        scroll.movementType = ScrollRect.MovementType.Clamped;
-        scroll.scrollSensitivity = 30f;
+        VerticalScroll(template, viewport, list);
         template.SetActive(false);
 
         Dropdown dropdown = item.AddComponent<Dropdown>();
@@ -254,8 +246,18 @@ internal static class UiFactory
         GameObject item = Empty("ScrollView", parent, position, width, height);
         // The clear viewport image catches drags and the wheel over empty parts of the page.
         RectTransform viewport = Stretch(Block("Viewport", item.transform, Vector2.zero, 0f, 0f, Color.clear), 0f, 0f, 14f, 0f);
-        viewport.gameObject.AddComponent<RectMask2D>();
         RectTransform content = TopStretch(Empty("Content", viewport, Vector2.zero, 0f, 0f), contentHeight);
+        VerticalScroll(item, viewport, content);
+        return item;
+    }
+
+    /// <summary>
+    /// Makes item a vertical scroll view of content, clipped by viewport, with a scrollbar along
+    /// the right edge of item.
+    /// </summary>
+    private static void VerticalScroll(GameObject item, RectTransform viewport, RectTransform content)
+    {
+        viewport.gameObject.AddComponent<RectMask2D>();
         ScrollRect scroll = item.AddComponent<ScrollRect>();
         scroll.content = content;
         scroll.viewport = viewport;
@@ -264,7 +266,6 @@ internal static class UiFactory
         scroll.verticalScrollbar = VerticalScrollbar(item.transform);
         scroll.movementType = ScrollRect.MovementType.Clamped;
         scroll.scrollSensitivity = 30f;
-        return item;
     }
 
     private static Scrollbar VerticalScrollbar(Transform parent)

@@ -174,18 +174,26 @@ public partial class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => string.IsNullOrEmpty(name) ? null : GetItemPrefab(name.GetStableHashCode());
 
     /// <summary>Looks items up by name hash; items added to m_items later (by mods) are picked up too.</summary>
-    public GameObject GetItemPrefab(int hash)
-    {
-        if (m_itemByHash.TryGetValue(hash, out GameObject item) && item) return item;
-        UpdateRegisters();
-        return m_itemByHash.TryGetValue(hash, out item) ? item : null;
-    }
+    public GameObject GetItemPrefab(int hash) => PrefabIndex.Find(m_itemByHash, m_items, hash);
 
-    public void UpdateRegisters()
-    {
-        m_itemByHash.Clear();
-        foreach (GameObject item in m_items) if (item) m_itemByHash[item.name.GetStableHashCode()] = item;
-    }
+    public void UpdateRegisters() => PrefabIndex.Rebuild(m_itemByHash, m_items);
 
     public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r && r.m_item && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
+}
+
+/// <summary>Prefabs by name hash, over a list that mods may add to later: a missing hash rebuilds the index once.</summary>
+internal static class PrefabIndex
+{
+    internal static GameObject Find(Dictionary<int, GameObject> index, List<GameObject> prefabs, int hash)
+    {
+        if (index.TryGetValue(hash, out GameObject prefab) && prefab) return prefab;
+        Rebuild(index, prefabs);
+        return index.TryGetValue(hash, out prefab) ? prefab : null;
+    }
+
+    internal static void Rebuild(Dictionary<int, GameObject> index, List<GameObject> prefabs)
+    {
+        index.Clear();
+        foreach (GameObject prefab in prefabs) if (prefab) index[prefab.name.GetStableHashCode()] = prefab;
+    }
 }

@@ -141,14 +141,7 @@ public partial class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => string.IsNullOrEmpty(name) ? null : GetPrefab(name.GetStableHashCode());
 
     /// <summary>Looks prefabs up by name hash; prefabs added to m_prefabs later (by mods) are picked up too.</summary>
-    public GameObject GetPrefab(int hash)
-    {
-        if (m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab) return prefab;
-        m_namedPrefabs.Clear();
-        foreach (GameObject candidate in m_prefabs)
-            if (candidate) m_namedPrefabs[candidate.name.GetStableHashCode()] = candidate;
-        return m_namedPrefabs.TryGetValue(hash, out prefab) ? prefab : null;
-    }
+    public GameObject GetPrefab(int hash) => PrefabIndex.Find(m_namedPrefabs, m_prefabs, hash);
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo, ZNetView view) { if (m_instances.TryGetValue(zdo, out ZNetView current) && current == view) m_instances.Remove(zdo); }
