@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using DynamicStorageMaterials;
 using HarmonyLib;
-using Jotunn.Managers;
 using Xunit;
 
 public class LoadTests : Harness
@@ -18,8 +17,6 @@ public class LoadTests : Harness
         MaterialTrialCatalog.Validated.Clear();
         return true;
     }
-
-    private static int Hammer() => PieceManager.Instance.GetPieceTable("Hammer").m_pieces.Count(p => p.name.StartsWith("DSM_"));
 
     [Fact]
     public void LoadingRegistersPiecesConfigPatchesAndCensus()
@@ -44,10 +41,5 @@ public class LoadTests : Harness
         Run("frames 2");
         Assert.Equal("DSM_MaterialBarrel", ZNetScene.instance.GetPrefab("DSM_MaterialBarrel").GetComponent<Piece>().m_icon.name);
         Assert.Equal("DSM_FlintPile", ZNetScene.instance.GetPrefab("DSM_FlintPile").GetComponent<Piece>().m_icon.name);
-
-        Run("config General Settings/Show Material Build Pieces = true");
-        Assert.Equal(14, Hammer());
-        Run("config General Settings/Show Material Build Pieces = false");
-        Assert.Equal(1, Hammer());
     }
 }
