@@ -123,13 +123,13 @@ internal static class MaterialCuratedPileLayout
             float highest = float.NegativeInfinity;
             foreach (int support in poses[i].Supports)
             {
-                // A floor support ends the scan, so any supports listed after -1 are never
-                // checked.
+                // A floor support counts as the floor offset, and the scan goes on to any
+                // supports listed after -1.
                 if (support == -1)
                 {
-                    highest = -floors[i];
+                    highest = System.Math.Max(highest, -floors[i]);
                     supported = true;
-                    break;
+                    continue;
                 }
 
                 // Only earlier indexes count, because a pose's drop must already be computed

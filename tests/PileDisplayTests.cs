@@ -47,3 +47,19 @@ public class PileDisplayTests : Harness
         Assert.False(Shown(c, "DSM_SharedPileEffect"));
     }
 }
+
+public class CuratedPileRuleTests
+{
+    [Fact]
+    public void AnItemRestsOnTheHighestOfItsFloorAndItsVisibleEarlierSupports()
+    {
+        // The Plains spice (pose 13) lists the floor first, then the barber kit (pose 4) among others.
+        var poses = DynamicStorageMaterials.MaterialCuratedPileLayout.Poses("Vendor Items");
+        float[] floors = new float[poses.Length];
+        floors[4] = -0.2f;
+        bool[] visible = Enumerable.Repeat(true, poses.Length).ToArray();
+        Assert.Equal(0.2f, DynamicStorageMaterials.MaterialCuratedPileLayout.Drops(poses, floors, visible)[13]);
+        visible[4] = false;
+        Assert.Equal(0f, DynamicStorageMaterials.MaterialCuratedPileLayout.Drops(poses, floors, visible)[13]);
+    }
+}
