@@ -124,7 +124,7 @@ internal static class MaterialLeatherStrapsLayout
             ring.transform.localPosition=new(Mathf.Cos(radians)*distance,0f,Mathf.Sin(radians)*distance);
             GameObject target=Node("DSM_StrapRingAnchor",ring.transform);
             // Each coil is yawed so it faces back towards the centre.
-            Quaternion rotation=Quaternion.Euler(0f,angle+180f,0f)*ModelTuning.Rotation(tuning,model.name,logical,tuning.ModelReverseChance);
+            Quaternion rotation=Quaternion.Euler(0f,180f-angle,0f)*ModelTuning.Rotation(tuning,model.name,logical,tuning.ModelReverseChance);
             float scale=ModelTuning.Size(model.name,logical,19,tuning.ModelScaleVariation);
             Bounds oriented=cells.MeasureGeometry(rotation);
             target.transform.localRotation=rotation; target.transform.localScale=Vector3.one*scale;
