@@ -30,6 +30,13 @@ public class SavedContentsProtectionTests : Harness
         // An empty storage is removed as usual with the override off.
         Run("config Advanced Debug/Allow deletion of protected piles = false", "place DSM_MaterialBarrel as e", "frames 30");
         Assert.Contains("\nremoved e\n", Run("remove e"));
+
+        // Saved contents kept in the item string field rather than the byte array are checked too.
+        Run("place DSM_MaterialBarrel as t", "frames 30", "saved t ModRuby 5");
+        ZDO legacy = Host.Piece("t").GetComponent<ZNetView>().GetZDO();
+        legacy.Set(ZDOVars.s_items, Convert.ToBase64String(legacy.GetByteArray(ZDOVars.s_items, null)));
+        legacy.Set(ZDOVars.s_items, new byte[0]);
+        Assert.Contains("STORAGE PROTECTED", Run("save", "reload", "frames 30", "hover t"));
     }
 }
 
