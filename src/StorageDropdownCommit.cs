@@ -16,6 +16,7 @@ namespace DynamicStorageMaterials
         private int pending;
         private bool queued;
         internal void Initialize(Dropdown value, UnityAction<int> callback) { dropdown = value; changed = callback; }
+        private void OnDisable() { queued = false; }
         internal void Queue(int value)
         {
             pending = value;
