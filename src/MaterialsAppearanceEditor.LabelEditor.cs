@@ -400,7 +400,7 @@ namespace DynamicStorageMaterials
                 Button button = UiFactory.CleanButton(choice ? on : off, parent,
                     centre + new Vector2((i == 0 ? -1 : 1) * (width + 4f) * 0.5f, 0f), width, 36f,
                     () => change(choice), true);
-                BorderButton(button, new Color(0.72f, 0.52f, 0.24f));
+                BorderButton(button, ChoiceBorder);
                 SetChoiceState(button, selected == choice);
                 editControls.Add(button);
             }

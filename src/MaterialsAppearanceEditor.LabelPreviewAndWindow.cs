@@ -85,7 +85,7 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
 
         labelPreviewPlacement = UiFactory.Label("", storageLabelPreview.transform,
             new Vector2(0, 244), 342, 24, 14, TextAnchor.MiddleLeft,
-            new Color(.82f, .83f, .84f), false);
+            HelpColour, false);
         labelPreviewPlacement.raycastTarget = false;
 
         var day = UiFactory.CleanButton("Day", storageLabelPreview.transform, new Vector2(-116, 211),
@@ -105,7 +105,7 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
         daySelection();
         refreshChoices.Add(daySelection);
 
-        Button context = UiFactory.CleanButton("", storageLabelPreview.transform,
+        Button surroundingsButton = UiFactory.CleanButton("", storageLabelPreview.transform,
             new Vector2(0, 169), 342, 32, () =>
         {
             // The policy holds the scene toggle; the state copies it so the viewer sees the
@@ -114,27 +114,27 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
             storageViewerState.Surroundings = storageViewerPolicy.Scene;
             if (storageMeshViewer) storageMeshViewer.FitView();
         });
-        BorderButton(context, new Color(.72f, .52f, .24f, .96f));
-        Action contextSelection = () =>
+        BorderButton(surroundingsButton, new Color(.72f, .52f, .24f, .96f));
+        Action surroundingsSelection = () =>
         {
             // The button may already be destroyed when a refresh runs after the window closes.
-            if (!context) return;
-            context.GetComponentInChildren<Text>().text = "Surroundings: " + (storageViewerState.Surroundings ? "On" : "Off");
-            SetChoiceState(context, storageViewerState.Surroundings);
+            if (!surroundingsButton) return;
+            surroundingsButton.GetComponentInChildren<Text>().text = "Surroundings: " + (storageViewerState.Surroundings ? "On" : "Off");
+            SetChoiceState(surroundingsButton, storageViewerState.Surroundings);
         };
-        contextSelection();
-        refreshChoices.Add(contextSelection);
+        surroundingsSelection();
+        refreshChoices.Add(surroundingsSelection);
 
         Text previewStatus = UiFactory.Label("Preparing preview…", storageLabelPreview.transform,
             new Vector2(0, -279), 342, 38, 12, TextAnchor.MiddleLeft,
             GUIManager.Instance.ValheimBeige, false);
         previewStatus.raycastTarget = false;
 
-        labelScene = UiFactory.Empty("StorageViewerViewport", storageLabelPreview.transform,
+        storageViewerViewport = UiFactory.Empty("StorageViewerViewport", storageLabelPreview.transform,
             new Vector2(0, -18), 342, 330);
-        var viewport = labelScene.AddComponent<RawImage>();
+        var viewport = storageViewerViewport.AddComponent<RawImage>();
         viewport.color = Color.white; viewport.raycastTarget = true;
-        storageMeshViewer = labelScene.AddComponent<StorageMeshViewer>();
+        storageMeshViewer = storageViewerViewport.AddComponent<StorageMeshViewer>();
         // The viewer gets a delegate rather than a string, so it always reads the current material
         // and style.
         storageMeshViewer.Initialize(target, storageViewerState, () => CurrentMaterialName + "/" + LabelStorageStyle, previewStatus);
@@ -142,7 +142,7 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
         UiFactory.Block("PreviewDivider", storageLabelPreview.transform, new Vector2(0, -197), 342, 1,
             new Color(.72f, .52f, .24f, .7f)).GetComponent<Image>().raycastTarget = false;
         UiFactory.Label("Drag to rotate · Scroll to zoom", storageLabelPreview.transform,
-            new Vector2(0, -218), 342, 24, 13, TextAnchor.MiddleCenter, new Color(.82f, .83f, .84f), false).raycastTarget = false;
+            new Vector2(0, -218), 342, 24, 13, TextAnchor.MiddleCenter, HelpColour, false).raycastTarget = false;
         UiFactory.Label("Gold arrow · Your position", storageLabelPreview.transform,
             new Vector2(0, -241), 342, 22, 12, TextAnchor.MiddleCenter, GUIManager.Instance.ValheimBeige, false).raycastTarget = false;
         ApplyWindowOpacity();
@@ -288,7 +288,7 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
         // Horizontal extent right of the pivot, in unscaled canvas units; the left side adds 540
         // below. With the preview docked to the right the window is 446+446+540 = 1432 units wide,
         // without it 226+306+540 = 1072.
-        float halfWidth = (storageLabelPreview ? 446f + 446f : 226f + 306f);
+        float rightExtent = (storageLabelPreview ? 446f + 446f : 226f + 306f);
         float unscaledHeight = 815f;
         float uiScale = RequestedWindowScale();
         // The scale is the smallest of the requested (or frozen drag) scale and the scales at
@@ -296,7 +296,7 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
         // canvas unit on a 1920×1080 screen with the preview open, width allows 1728/1432 ≈ 1.21
         // and height allows 972/815 ≈ 1.19, so a requested 1.5 becomes about 1.19.
         float scale = Mathf.Min(scaleDragActive ? scaleDuringDrag : uiScale,
-            Screen.width * .9f / ((halfWidth + 540) * Mathf.Max(.001f, pixelPerCanvasUnitX)),
+            Screen.width * .9f / ((rightExtent + 540) * Mathf.Max(.001f, pixelPerCanvasUnitX)),
             Screen.height * .9f / (unscaledHeight * Mathf.Max(.001f, pixelPerCanvasUnitY)));
         panel.transform.localScale = Vector3.one * Mathf.Max(.01f, scale);
         int requestedPercent = Mathf.RoundToInt(uiScale * 100);
@@ -317,12 +317,12 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
             captionPendingRelease = scaleDragActive;
         }
 
-        // Screen corners of the window in local units, from (-500,-355) to (halfWidth,394); these
+        // Screen corners of the window in local units, from (-500,-355) to (rightExtent,394); these
         // bounds must stay in step with the widths used for the fit above.
         Vector2 minimum = RectTransformUtility.WorldToScreenPoint(camera,
             panel.transform.TransformPoint(new Vector3(-500, -355, 0)));
         Vector2 maximum = RectTransformUtility.WorldToScreenPoint(camera,
-            panel.transform.TransformPoint(new Vector3(halfWidth, 394, 0)));
+            panel.transform.TransformPoint(new Vector3(rightExtent, 394, 0)));
         Vector2 requiredShift = Vector2.zero;
         const float safeEdge = 16;
         // Only one side per axis is corrected, so when the window is larger than the screen the

@@ -430,7 +430,7 @@ namespace DynamicStorageMaterials
         private string LabelStorageStyle => barrel ? barrelDraft.Style : styleDraft;
         private string LabelMaterialId => storage ? storage.Assignment : legacy ? legacy.EditorMaterialId : "";
 
-        private void BeginStorageLabelUiTest()
+        private void BeginStorageLabelSession()
         {
             storageLabelDraft = StorageWorldLabel.Read(target, CurrentMaterialName);
             // A label with no saved state starts on the side of the storage closest to the local
@@ -441,7 +441,7 @@ namespace DynamicStorageMaterials
             storageLabelEditing = false;
         }
 
-        private void CloseStorageLabelUiTest()
+        private void CloseStorageLabelSession()
         {
             HideStorageLabelPreview();
             storageLabelDraft = null;

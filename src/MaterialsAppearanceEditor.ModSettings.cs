@@ -142,7 +142,7 @@ private void BuildCostControl()
         {if(!DynamicStorageMaterialsPlugin.Current.Config.TryGetEntry(new ConfigDefinition(section,key),out ConfigEntry<bool>entry))return;UiFactory.CleanToggle(title,Row().transform,Vector2.zero,790,entry.Value,v=>entry.Value=v);}
         private void BuildInformation()
         {
-        Heading("Materials 2.0.4");
+        Heading("Materials " + DynamicStorageMaterialsPlugin.PluginVersion);
         Help("Material Storage supports 130 built-in item types in 82 material groups, with Pile, Barrel and Crate styles. Most groups store one exact item type; Components, Seeds, Boss Rewards and Vendor Items intentionally store their listed members together.",84);
         Help("Boss Rewards combines seven rewards with Withered Bones, Dragon Eggs and Fuling Totems. Each present type enables its own mini-pile; extra display copies are decorative. Vile Ribcage has its own pile. Vendor Items stores twenty types, with Powdered Dragon Eggshells counted but hidden from the model.",92);
         Help("Seeds use complete seed models in a layered stack. Appearance size and spacing never change inventory capacity. Treasure is deferred; historical stored treasure remains recoverable for withdrawal.",60);

@@ -27,9 +27,9 @@ namespace DynamicStorageMaterials
       // re-resolved for the new width, so a wider or narrower bottom row keeps the rows the user
       // had, clamped to what fits.
       Integer(branches ? "Branches across" : "Logs across", across, v => { int height = rows(); barrelDraft.WoodBottomLogs = v; barrelDraft.WoodRows = MaterialLogLayoutMath.Rows(id, v, height, DynamicStorageMaterialsPlugin.CurrentMaximumWoodLogs); },
-        () => MaterialLogLayoutMath.Across(id, 20, DynamicStorageMaterialsPlugin.CurrentMaximumWoodLogs), () => MaterialLogLayoutMath.Across(id, defaults.WoodBottomLogs, 512), MaterialLogLayoutMath.SectionSize(id));
+        () => MaterialLogLayoutMath.Across(id, MaterialLogLayoutMath.MaximumAcross, DynamicStorageMaterialsPlugin.CurrentMaximumWoodLogs), () => MaterialLogLayoutMath.Across(id, defaults.WoodBottomLogs, MaterialLogLayoutMath.MaximumModels), MaterialLogLayoutMath.SectionSize(id));
       Integer("Stack height (rows)", rows, v => barrelDraft.WoodRows = v, () => MaterialLogLayoutMath.MaxRows(id, across(), DynamicStorageMaterialsPlugin.CurrentMaximumWoodLogs),
-        () => MaterialLogLayoutMath.Rows(id, across(), defaults.WoodRows, 512), 1);
+        () => MaterialLogLayoutMath.Rows(id, across(), defaults.WoodRows, MaterialLogLayoutMath.MaximumModels), 1);
       Help(id == "ElderBark"
         ? "Each section has two pieces per row, turning 90° on the next row. Width adds two-piece sections; height adds one row."
         : branches ? "A low bundle of forked branches, lying flat with loosely crossed headings. Higher layers contain fewer branches." : MaterialLogLayoutMath.Cross(id)
@@ -187,19 +187,19 @@ namespace DynamicStorageMaterials
 
     private void BuildLegacyAdvanced()
     {
-      PileAppearancePreset diagnostic = legacyRewindPreset;
-      Choice("Layout", legacy.EditorLayouts, () => legacyDraft.Shape, v => legacyDraft.Shape = v, diagnostic?.Layout ?? "Coal", true, true);
+      PileAppearancePreset preset = legacyRewindPreset;
+      Choice("Layout", legacy.EditorLayouts, () => legacyDraft.Shape, v => legacyDraft.Shape = v, preset?.Layout ?? "Coal", true, true);
       // The slider shows the value relative to the preset, and the setter multiplies back. With a
       // preset LayoutScale of 2, a slider of 1 stores 2, and the 0.5..3 absolute range appears as
       // 0.25..1.5. A missing preset uses a factor of 1.
-      Float("Layout scale", () => legacyDraft.LayoutScale / (diagnostic?.LayoutScale ?? 1), v => legacyDraft.LayoutScale = v * (diagnostic?.LayoutScale ?? 1), .5f / (diagnostic?.LayoutScale ?? 1), 3 / (diagnostic?.LayoutScale ?? 1), 1, true);
-      Float("Layout height", () => legacyDraft.LayoutHeight / (diagnostic?.LayoutHeight ?? 1), v => legacyDraft.LayoutHeight = v * (diagnostic?.LayoutHeight ?? 1), .1f / (diagnostic?.LayoutHeight ?? 1), 8 / (diagnostic?.LayoutHeight ?? 1), 1, true);
-      Choice("Model", AppearanceSettings.VisibleModelChoices.ToArray(), () => legacyDraft.Model, v => legacyDraft.Model = v, diagnostic?.Model ?? "Default", true, true);
-      Float("Model scale", () => legacyDraft.ModelScale / (diagnostic?.ModelScale ?? 1), v => legacyDraft.ModelScale = v * (diagnostic?.ModelScale ?? 1), .25f / (diagnostic?.ModelScale ?? 1), 3 / (diagnostic?.ModelScale ?? 1), 1, true);
+      Float("Layout scale", () => legacyDraft.LayoutScale / (preset?.LayoutScale ?? 1), v => legacyDraft.LayoutScale = v * (preset?.LayoutScale ?? 1), .5f / (preset?.LayoutScale ?? 1), 3 / (preset?.LayoutScale ?? 1), 1, true);
+      Float("Layout height", () => legacyDraft.LayoutHeight / (preset?.LayoutHeight ?? 1), v => legacyDraft.LayoutHeight = v * (preset?.LayoutHeight ?? 1), .1f / (preset?.LayoutHeight ?? 1), 8 / (preset?.LayoutHeight ?? 1), 1, true);
+      Choice("Model", AppearanceSettings.VisibleModelChoices.ToArray(), () => legacyDraft.Model, v => legacyDraft.Model = v, preset?.Model ?? "Default", true, true);
+      Float("Model scale", () => legacyDraft.ModelScale / (preset?.ModelScale ?? 1), v => legacyDraft.ModelScale = v * (preset?.ModelScale ?? 1), .25f / (preset?.ModelScale ?? 1), 3 / (preset?.ModelScale ?? 1), 1, true);
       BuildModelTuningControls();
-      Choice("Material", new[] { "Model Default" }.Concat(AppearanceSettings.MaterialSources.Keys).ToArray(), () => legacyDraft.Material, v => legacyDraft.Material = v, diagnostic?.Material ?? "Model Default", true, true);
-      Choice("Finish", Finishes, () => legacyDraft.Finish, v => legacyDraft.Finish = v, diagnostic?.Finish ?? "As Material", true, true);
-      Float("Visual vertical offset", () => legacyDraft.VisualVerticalOffset, v => legacyDraft.VisualVerticalOffset = v, -.5f, .5f, diagnostic?.VisualVerticalOffset ?? 0, true);
+      Choice("Material", new[] { "Model Default" }.Concat(AppearanceSettings.MaterialSources.Keys).ToArray(), () => legacyDraft.Material, v => legacyDraft.Material = v, preset?.Material ?? "Model Default", true, true);
+      Choice("Finish", Finishes, () => legacyDraft.Finish, v => legacyDraft.Finish = v, preset?.Finish ?? "As Material", true, true);
+      Float("Visual vertical offset", () => legacyDraft.VisualVerticalOffset, v => legacyDraft.VisualVerticalOffset = v, -.5f, .5f, preset?.VisualVerticalOffset ?? 0, true);
       Help("These are the same per-piece appearance options as configuration. Model and material choices do not change the stored resource whitelist.", 58);
     }
 

@@ -25,7 +25,7 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
   private Text status, summary;
   private int selectedPage;
   private bool advanced, containerTuning, cursorWasVisible, inputBlocked;
-  private CursorLockMode cursorWasLocked;
+  private CursorLockMode previousCursorLockState;
   private float rowY;
   private RectTransform content;
   private ScrollRect pageScroll;
@@ -46,7 +46,7 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
   private StorageMeshViewer storageMeshViewer; private GameObject storageViewerArrow;
   private bool storageLabelEditing, labelColourExpanded, labelEffectsExpanded;
   private StorageViewerPolicy storageViewerPolicy;
-  private GameObject storageLabelPreview, labelScene;
+  private GameObject storageLabelPreview, storageViewerViewport;
   private Text labelPreviewPlacement; private InputField labelTextInput;
   private float labelNextRefresh;
   private ConfigEntry<float> windowOpacity, windowScale;
@@ -122,10 +122,10 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
       : null;
     // Cursor state is saved before unlocking, so Close can restore exactly what gameplay had.
     // inputBlocked keeps the restore from running twice or when input was never blocked.
-    cursorWasVisible = Cursor.visible; cursorWasLocked = Cursor.lockState;
+    cursorWasVisible = Cursor.visible; previousCursorLockState = Cursor.lockState;
     GUIManager.BlockInput(true); Cursor.lockState = CursorLockMode.None; Cursor.visible = true; inputBlocked = true;
     selectedPage = 0; advanced = false; containerTuning = false; browsing = false; addingExtraItems = false; customEntry = false; customControls = false; fullPreview = false; category = ""; search = ""; pendingMaterial = "";
-    BeginStorageLabelUiTest();
+    BeginStorageLabelSession();
     // If building fails, the error is reported on the storage and Close undoes the input block and
     // cursor change made just above. This way a failed open never leaves the player without
     // control.
@@ -145,13 +145,13 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
 
   private void Close()
   {
-    CloseStorageLabelUiTest();
+    CloseStorageLabelSession();
     // Previews are cleared before the panel goes, so the placed object returns to its saved
     // appearance when the editor closes without further edits.
     if (barrel) { barrel.SetFullPreview(false); barrel.ClearPreview(); }
     if (legacy) legacy.ClearEditorPreview();
     if (panel) { panel.SetActive(false); Destroy(panel); }
-    if (inputBlocked) { GUIManager.BlockInput(false); Cursor.visible = cursorWasVisible; Cursor.lockState = cursorWasLocked; inputBlocked = false; }
+    if (inputBlocked) { GUIManager.BlockInput(false); Cursor.visible = cursorWasVisible; Cursor.lockState = previousCursorLockState; inputBlocked = false; }
     if (selection) Destroy(selection); if (highlightMaterial) Destroy(highlightMaterial);
     panel = null; target = null; barrel = null; legacy = null; storage = null; selection = null; highlightMaterial = null;
     editControls.Clear(); appearanceControls.Clear(); hostControls.Clear(); assignmentControls.Clear(); refreshChoices.Clear();
@@ -204,9 +204,9 @@ public sealed partial class MaterialsAppearanceEditor : MonoBehaviour
       SetTabState(tab, selectedPage == index);
     }
     summary = UiFactory.Label("", panel.transform, new Vector2(-230, 195), 440, 48, 15, TextAnchor.MiddleLeft, GUIManager.Instance.ValheimBeige, false);
-    GameObject page_ = UiFactory.CleanScrollView(UiFactory.Block("MaterialsPage", panel.transform, new Vector2(0, -75), 920f, 486f, new Color(.045f, .050f, .060f, .65f)).transform, Vector2.zero, 908f, 470f, 500f);
-    pageScroll = page_.GetComponent<ScrollRect>();
-    content = page_.transform.Find("Viewport/Content") as RectTransform; rowY = 12;
+    GameObject pageScrollView = UiFactory.CleanScrollView(UiFactory.Block("MaterialsPage", panel.transform, new Vector2(0, -75), 920f, 486f, new Color(.045f, .050f, .060f, .65f)).transform, Vector2.zero, 908f, 470f, 500f);
+    pageScroll = pageScrollView.GetComponent<ScrollRect>();
+    content = pageScrollView.transform.Find("Viewport/Content") as RectTransform; rowY = 12;
     observedLiveTuning = MaterialLiveTuning.Enabled;
     if (selectedPage == 0) BuildLiveTuningNotice();
     if (selectedPage == 1) BuildAdmin();
