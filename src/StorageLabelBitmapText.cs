@@ -167,9 +167,9 @@ namespace DynamicStorageMaterials
             IList<UIVertex> source = generator.verts;
             // Measures with the same trailing-four exclusion as Rebuild; with no vertices it
             // returns an empty bounds of size zero.
-            int vertices = Mathf.Max(0, source.Count - 4);
+            int vertexCount = Mathf.Max(0, source.Count - 4);
             Bounds bounds = default(Bounds);
-            for (int index = 0; index < vertices; index++)
+            for (int index = 0; index < vertexCount; index++)
             {
                 if (index == 0) bounds = new Bounds(source[index].position, Vector3.zero);
                 else bounds.Encapsulate(source[index].position);

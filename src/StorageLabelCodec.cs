@@ -142,9 +142,9 @@ namespace DynamicStorageMaterials
                     if (version >= 5) { value.IconPlacement = reader.ReadInt32(); value.IconScale = reader.ReadSingle(); }
                     if (version >= 6)
                     {
-                        int distance = reader.ReadByte();
-                        if (distance > 1) return defaults;
-                        value.DistanceFade = distance != 0;
+                        int distanceFade = reader.ReadByte();
+                        if (distanceFade > 1) return defaults;
+                        value.DistanceFade = distanceFade != 0;
                         value.FloatingAnchor = reader.ReadInt32();
                     }
                     else value.DistanceFade = value.Fade;

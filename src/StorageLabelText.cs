@@ -14,7 +14,7 @@ sealed class StorageLabelText:MonoBehaviour{
  internal float LayoutHeight{get;private set;}
  internal bool Sdf{get{return label!=null;}}
  internal string Text{get{return value;}set{if(this.value==value)return;this.value=value;if(fallback)fallback.Text=value;dirty=true;}}
- internal Color Colour{set{colour=value;if(label)((Graphic)label).color=colour;if(fallback)fallback.Colour=colour;ApplyEffects();}}
+ internal Color Colour{set{colour=value;if(label)label.color=colour;if(fallback)fallback.Colour=colour;ApplyEffects();}}
  internal void Initialize(Font face,int size,FontStyle style,int alignment,float w,float h,string text,int fontChoice=0,float minWidth=.45f){
   minimumWidth=minWidth;width=w;height=h;value=text;requestedSize=size;
   var font=StorageLabelFontAssets.For(face,fontChoice,text);
@@ -47,7 +47,7 @@ sealed class StorageLabelText:MonoBehaviour{
   child.SetActive(true);
   dirty=true;Rebuild();
  }
- internal void SetEffects(bool unlit,bool boost,bool softHalo,bool edge,float brightness,float softness){
+ internal void SetEffects(bool unlit,bool boost,bool softHalo,bool edge,float brightness,float haloAmount){
   if(fallback){fallback.SetGlow(boost,brightness);return;}
   if(!material)return;
   // Halo needs the unlit distance-field shader; otherwise the surface variant is used so the text
@@ -55,7 +55,7 @@ sealed class StorageLabelText:MonoBehaviour{
   var shader=Shader.Find(unlit||softHalo?"TextMeshPro/Distance Field":"TextMeshPro/Distance Field (Surface)");
   if(shader)material.shader=shader;
   material.SetFloat("_ZTestMode",(float)UnityEngine.Rendering.CompareFunction.LessEqual);
-  hdr=boost;halo=softHalo;outline=edge;strength=brightness;haloStrength=softness;
+  hdr=boost;halo=softHalo;outline=edge;strength=brightness;haloStrength=haloAmount;
   if(halo)material.EnableKeyword("GLOW_ON");else material.DisableKeyword("GLOW_ON");
   if(halo)material.EnableKeyword("UNDERLAY_ON");else material.DisableKeyword("UNDERLAY_ON");
   material.DisableKeyword("UNDERLAY_INNER");

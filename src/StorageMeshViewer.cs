@@ -379,7 +379,7 @@ namespace DynamicStorageMaterials
                 source.rotation, Vector3.one).inverse;
             // Only colliders within 3 m of the container are queried, and at most 256 fit in the
             // buffer. Triggers are ignored so volumes that are not walls or terrain are left out.
-            int count = Physics.OverlapSphereNonAlloc(source.position, 3f,
+            int count = Physics.OverlapSphereNonAlloc(source.position, StorageViewerSceneMath.CaptureRadius,
                 contextHits, ~0, QueryTriggerInteraction.Ignore);
             HashSet<Transform> roots = new HashSet<Transform>();
             // At most 96 context packets are kept; both this loop and the inner break enforce the
@@ -439,7 +439,7 @@ namespace DynamicStorageMaterials
                     // Renderers whose bounds lie more than 3 m from the container are dropped, so
                     // a large piece only adds the parts near the storage.
                     if (Vector3.Distance(renderer.bounds.ClosestPoint(
-                        source.position), source.position) > 3f)
+                        source.position), source.position) > StorageViewerSceneMath.CaptureRadius)
                     {
                         continue;
                     }
@@ -611,13 +611,13 @@ namespace DynamicStorageMaterials
                     foreach (DrawPacket packet in contextPackets)
                     {
                         if (!packet.Mesh) continue;
-                        Vector3 offsetToSource = stageMatrix.MultiplyPoint3x4(
+                        Vector3 offsetFromSource = stageMatrix.MultiplyPoint3x4(
                             packet.Centre) - StagePosition;
                         // A wall is hidden when the cut-away check, done on its horizontal offset
                         // and the camera's, says it blocks the view. Terrain is never hidden this
                         // way.
                         if (packet.Wall && StorageViewerSceneMath.CutAway(
-                            offsetToSource.x, 0f, offsetToSource.z,
+                            offsetFromSource.x, 0f, offsetFromSource.z,
                             offset.x, 0f, offset.z)) continue;
                         for (int block = 0; block < packet.Blocks.Length; block++)
                         {
@@ -661,13 +661,13 @@ namespace DynamicStorageMaterials
                 float x;
                 float y;
                 float z;
-                bool interior;
+                bool clamped;
                 // Without surroundings, the marker height follows the model size. Example: radius
                 // 1 gives 0.85, within 0.2–1.6.
-                float requestedHeight = state.Surroundings ? 1.6f :
-                    Mathf.Clamp(state.Radius * .85f, .2f, 1.6f);
+                float markerRadius = state.Surroundings ? StorageViewerSceneMath.FrameRadius :
+                    Mathf.Clamp(state.Radius * .85f, .2f, StorageViewerSceneMath.FrameRadius);
                 if (StorageViewerSceneMath.PlayerSide(local.x, local.y, local.z,
-                    requestedHeight, out x, out y, out z, out interior))
+                    markerRadius, out x, out y, out z, out clamped))
                 {
                     Vector3 anchor = new Vector3(x,
                         state.Surroundings ? y : state.CentreY, z);
@@ -694,7 +694,7 @@ namespace DynamicStorageMaterials
                         playerArrow.rectTransform.localRotation =
                             Quaternion.Euler(0f, 0f, Mathf.Atan2(toCentre.y,
                             toCentre.x) * Mathf.Rad2Deg - 90f);
-                        playerCaption.text = interior ? "Your side" : "You";
+                        playerCaption.text = clamped ? "Your side" : "You";
                         playerCaption.rectTransform.anchoredPosition =
                             anchored + new Vector2(0f, -23f);
                         playerArrow.transform.SetAsLastSibling();
@@ -763,10 +763,10 @@ namespace DynamicStorageMaterials
                 source.GetComponent<MaterialBarrelAppearance>() : null;
             MaterialBarrelStorage piece = source ?
                 source.GetComponent<MaterialBarrelStorage>() : null;
-            PlacedAppearance placedRead = source ?
+            PlacedAppearance placed = source ?
                 source.GetComponent<PlacedAppearance>() : null;
             if (!appearance || !piece)
-                return placedRead ? placedRead.EditorRotation : 0f;
+                return placed ? placed.EditorRotation : 0f;
             return MaterialLiveTuning.Effective(piece.Assignment,
                 appearance.Read()).Rotation;
         }

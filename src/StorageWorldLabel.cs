@@ -308,7 +308,7 @@ internal sealed class StorageWorldLabel : MonoBehaviour
         var isCounter = name == "LabelCount";
         // The counter gets a much smaller value in the last argument than the title, 0.08 against
         // 0.45.
-        text.Initialize(font, size, style, state!.Alignment, 1.8f, .16f, value, state.Font, isCounter ? .08f : .45f);
+        text.Initialize(font, size, style, state!.Alignment, StorageLabelLayout.MaxTextWidth, .16f, value, state.Font, isCounter ? .08f : .45f);
         text.Colour = Colour();
         text.SetEffects(state.EmitLight, state.HDR, state.TextHalo, state.Outline, state.LightStrength, state.HaloStrength);
         return text;
@@ -425,13 +425,13 @@ internal sealed class StorageWorldLabel : MonoBehaviour
             if (!renderer.enabled || renderer.forceRenderingOff) continue;
             var filter = renderer.GetComponent<MeshFilter>();
             if (!filter || !filter.sharedMesh) continue;
-            var mesh = filter.sharedMesh.bounds;
+            var meshBounds = filter.sharedMesh.bounds;
             var matrix = toLocal * renderer.transform.localToWorldMatrix;
             for (var i = 0; i < 8; i++)
             {
                 // Bits 0, 1 and 2 of i choose the sign on x, y and z, giving the 8 corners of each
                 // mesh's bounds box.
-                var point = matrix.MultiplyPoint3x4(mesh.center + Vector3.Scale(mesh.extents, new((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
+                var point = matrix.MultiplyPoint3x4(meshBounds.center + Vector3.Scale(meshBounds.extents, new((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
                 if (!found) { bounds = new(point, Vector3.zero); found = true; }
                 else bounds.Encapsulate(point);
             }
