@@ -659,7 +659,7 @@ namespace DynamicStorageMaterials
             // smallest allowed shape can still exceed a low cap, for example 2 x 2 cross-stacked
             // with 1 layer is 2 bars, so the loops end at their minimums rather than always
             // meeting the cap.
-            maxVisualBars = Mathf.Clamp(maxVisualBars, 10, 400);
+            maxVisualBars = Mathf.Clamp(maxVisualBars, 10, DynamicStorageMaterialsPlugin.AbsoluteMaxVisualBarsPerStack);
             // Layers are reduced first, then deep, then across, then layers again. The shape keeps
             // its footprint where the cap allows and only narrows when a single layer still
             // overflows. The last pass catches anything left over after the footprint shrinks.

@@ -55,7 +55,7 @@ namespace DynamicStorageMaterials
         {
             // The range 1–512 mirrors the config's AcceptableValueRange. Only the server may
             // change this synced value.
-            if (!CanEditServerCapacity || maximumWoodLogs == null || limit < 1 || limit > 512) return false;
+            if (!CanEditServerCapacity || maximumWoodLogs == null || limit < 1 || limit > MaterialLogLayoutMath.MaximumModels) return false;
             maximumWoodLogs.Value = limit; return true;
         }
 
@@ -148,7 +148,7 @@ namespace DynamicStorageMaterials
             Current = this;
             maximumWoodLogs = Config.BindConfig("Performance", "Maximum logs per pile", 100,
                 "Server/admin visual performance limit (1-512). Limits displayed logs in standalone wood piles. Stored items and storage capacity are unchanged. Complete rows are retained; saved layout sizes are kept.",
-                synced:true, order:100, acceptableValues:new AcceptableValueRange<int>(1, 512));
+                synced:true, order:100, acceptableValues:new AcceptableValueRange<int>(1, MaterialLogLayoutMath.MaximumModels));
             new Terminal.ConsoleCommand("dsm_log_limit", "Show or set maximum visible logs per wood pile: dsm_log_limit [1-512]",
                 args => {
                     if (args.Args.Length == 1) args.Context.AddString("Maximum logs per pile: " + CurrentMaximumWoodLogs);
@@ -559,13 +559,13 @@ namespace DynamicStorageMaterials
             // Placement and hover patches share one Harmony ID, so OnDestroy removes both with a
             // single UnpatchSelf.
             placementHarmony = placementHarmony ?? new Harmony("com.gardetec.DynamicStorageMaterials.appearance");
-            MethodInfo finalizer = typeof(DynamicStorageMaterialsPlugin).GetMethod(
+            MethodInfo captureNewPiecePostfix = typeof(DynamicStorageMaterialsPlugin).GetMethod(
                 nameof(CaptureNewPiece), BindingFlags.Static | BindingFlags.NonPublic);
             foreach (MethodInfo creatorSetter in creatorSetters)
             {
                 try
                 {
-                    placementHarmony.Patch(creatorSetter, postfix: new HarmonyMethod(finalizer));
+                    placementHarmony.Patch(creatorSetter, postfix: new HarmonyMethod(captureNewPiecePostfix));
                     if (MaterialLogging.DebugEnabled) Logger.LogInfo(
                         $"Appearance placement hook installed on Piece.{creatorSetter}.");
                 }
@@ -1001,7 +1001,6 @@ namespace DynamicStorageMaterials
             else if (canUseNative)
             {
                 layers = BuildNativeRendererStages(root, native, nativePieces, itemMaterial, root.gameObject.layer);
-                visualPrefabName = visualPrefabName;
             }
             else
             {
@@ -1236,8 +1235,7 @@ namespace DynamicStorageMaterials
 
         private static string FindLegacyConfigSection(string prefabName)
         {
-            var definition = Current?.templateDefinitions.FirstOrDefault(entry => entry.NewPrefabName == prefabName);
-            return definition?.LegacyConfigSectionName;
+            return Current?.templateDefinitions.FirstOrDefault(entry => entry.NewPrefabName == prefabName)?.LegacyConfigSectionName;
         }
 
         private static void AttachAppearance(GameObject prefab, string prefabName, string materialPrefab, string displayName, bool isBar,

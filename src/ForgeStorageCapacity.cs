@@ -230,8 +230,8 @@ namespace DynamicStorageMaterials
                 return;
             }
 
-            var migration = GetComponent<MaterialBarrelStorage>();
-            if (migration && !migration.CompletedObservation)
+            var storage = GetComponent<MaterialBarrelStorage>();
+            if (storage && !storage.CompletedObservation)
             {
                 return;
             }
@@ -336,8 +336,8 @@ namespace DynamicStorageMaterials
                 return;
             }
 
-            var migration = GetComponent<MaterialBarrelStorage>();
-            if (migration && !migration.CompletedObservation)
+            var storage = GetComponent<MaterialBarrelStorage>();
+            if (storage && !storage.CompletedObservation)
             {
                 return;
             }
@@ -354,8 +354,7 @@ namespace DynamicStorageMaterials
                 return;
             }
 
-            int observedStacks = CountStacks(inventory);
-            if (observedStacks > 0)
+            if (CountStacks(inventory) > 0)
             {
                 observedNonEmptyInventory = true;
             }
@@ -577,8 +576,7 @@ namespace DynamicStorageMaterials
 
                 // The callback may run listeners that alter items, so identity, count and cells
                 // are checked again after persistence.
-                bool validated = ValidateSnapshots(snapshots, targetWidth, targetHeight);
-                if (!validated)
+                if (!ValidateSnapshots(snapshots, targetWidth, targetHeight))
                 {
                     RestoreSnapshots(snapshots);
                     NotifyInventoryChanged(inventory);
@@ -599,8 +597,7 @@ namespace DynamicStorageMaterials
 
             // The visible commit uses the exact same verified writer as the 10x10 envelope. Keep
             // that envelope if the final narrower bound cannot be proven by readback.
-            bool committed = SetVerifiedGrid(targetWidth, targetHeight);
-            if (!committed)
+            if (!SetVerifiedGrid(targetWidth, targetHeight))
             {
                 EnsureAtLeastMigrationEnvelope();
                 lastSafetyAction = "Deferred: final grid write/readback failed; recovery grid retained";

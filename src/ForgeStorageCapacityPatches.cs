@@ -77,8 +77,8 @@ namespace DynamicStorageMaterials
             // Only containers carrying ForgeStorageCapacity are forced to 10x10. This runs before
             // Awake, so Awake sees the fixed size.
             if (!__instance || !__instance.GetComponent<ForgeStorageCapacity>()) return;
-            __instance.m_width = 10;
-            __instance.m_height = 10;
+            __instance.m_width = ForgeStorageCapacity.MigrationEnvelopeWidth;
+            __instance.m_height = ForgeStorageCapacity.MigrationEnvelopeHeight;
         }
 
         private static void ContainerInteractPrefix(Container __instance)

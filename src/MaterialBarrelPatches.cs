@@ -161,9 +161,9 @@ internal static class MaterialBarrelPatches
             if (prefab) return ForgeRestrictionRegistry.Allows(target, prefab);
             // With no barrel and no prefab, a string argument is treated as an item prefab name.
             // An unresolvable name is refused only when the target is under a forge restriction.
-            string pieceItem = args.OfType<string>().FirstOrDefault();
+            string itemName = args.OfType<string>().FirstOrDefault();
             if (!ForgeRestrictionRegistry.Contains(target)) return true;
-            GameObject resolved = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(pieceItem ?? "") : null;
+            GameObject resolved = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(itemName ?? "") : null;
             return resolved && ForgeRestrictionRegistry.Allows(target, resolved);
         }
         GameObject prefabArg = args.OfType<GameObject>().FirstOrDefault();
@@ -216,13 +216,13 @@ internal static class MaterialBarrelPatches
         if (Pending.Any(r => r.Item == item))
             return;
         Player player = Player.m_localPlayer;
-        MaterialInventoryProtection sourceProtection = MaterialInventoryProtection.For(target)
+        MaterialInventoryProtection protection = MaterialInventoryProtection.For(target)
                 ?? MaterialInventoryProtection.For(source);
         // Drop point order: in front of the local player, then above the protected container, then
         // the world origin.
         Vector3 dropPosition = player
             ? player.transform.position + player.transform.forward + Vector3.up
-            : sourceProtection ? sourceProtection.transform.position + Vector3.up : Vector3.zero;
+            : protection ? protection.transform.position + Vector3.up : Vector3.zero;
         Recovery recovery = new() { Source = source, Item = item, Position = dropPosition };
         Pending.Add(recovery);
         // A failed attempt stays in Pending and is retried by RetryRecovery; the item reference is
@@ -363,9 +363,9 @@ internal static class MaterialBarrelPatches
     private static bool Interact(Container __instance, ref bool __result)
     {
         MaterialBarrelStorage store = __instance.GetComponent<MaterialBarrelStorage>();
-        MaterialInventoryProtection blocked = __instance.GetComponent<MaterialInventoryProtection>();
-        if (!(blocked && blocked.Blocked) && !(store && !store.CompletedObservation)) return true;
-        string reason = blocked && blocked.Blocked ? blocked.Warning : store.Warning;
+        MaterialInventoryProtection protection = __instance.GetComponent<MaterialInventoryProtection>();
+        if (!(protection && protection.Blocked) && !(store && !store.CompletedObservation)) return true;
+        string reason = protection && protection.Blocked ? protection.Warning : store.Warning;
         Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "Storage is unavailable. " + reason);
         __result = false;
         return false;
@@ -374,12 +374,12 @@ internal static class MaterialBarrelPatches
     internal static void UpdateDisplayName(Container __instance)
     {
         MaterialBarrelAppearance profile = __instance.GetComponent<MaterialBarrelAppearance>();
-        MaterialBarrelStorage assignment = __instance.GetComponent<MaterialBarrelStorage>();
+        MaterialBarrelStorage storage = __instance.GetComponent<MaterialBarrelStorage>();
         PlacedAppearance placed = __instance.GetComponent<PlacedAppearance>();
-        if (profile && assignment)
+        if (profile && storage)
         {
             // An empty assignment shows the generic word "Material" in place of a catalog name.
-            __instance.m_name = (assignment.Assignment.Length == 0 ? "Material" : MaterialTrialCatalog.Name(assignment.Assignment))
+            __instance.m_name = (storage.Assignment.Length == 0 ? "Material" : MaterialTrialCatalog.Name(storage.Assignment))
                 + " " + profile.Read().Style;
         }
         else if (placed)

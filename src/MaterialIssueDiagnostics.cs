@@ -152,7 +152,7 @@ namespace DynamicStorageMaterials
                 Vector3 p = target.position;
                 // Position is formatted with InvariantCulture so the log line always uses '.'
                 // decimals, e.g. "12.3,40.0,-5.1", whatever the player's locale.
-                string context = "MAT-" + kind.ToString().ToUpperInvariant() + " | v2.0.4 | " + target.name + " | " + assignment +
+                string context = "MAT-" + kind.ToString().ToUpperInvariant() + " | v" + DynamicStorageMaterialsPlugin.PluginVersion + " | " + target.name + " | " + assignment +
                     " | saved style " + style + " | owner " + owner + " | " +
                     p.x.ToString("F1", CultureInfo.InvariantCulture) + "," + p.y.ToString("F1", CultureInfo.InvariantCulture) + "," + p.z.ToString("F1", CultureInfo.InvariantCulture);
                 // The log fires only when Set stored a new key, so a full detail line is written

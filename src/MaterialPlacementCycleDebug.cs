@@ -79,7 +79,7 @@ internal static class MaterialPlacementCycleDebug {
             ModelReverseChance = display.ModelReverseChance, Fullness = display.LooksFullAt
         };
         // Container settings override the pile-derived values for Barrel and Crate only.
-        if (style != "Pile") { var container = MaterialContainerConfiguration.Capture(group, style); container.Apply(state); }
+        if (style != "Pile") { MaterialContainerConfiguration.Capture(group, style).Apply(state); }
         return state;
     }
     internal static void Install(Harmony harmony) {

@@ -84,9 +84,8 @@ internal static class MaterialSavedItemGuard
         return false;
       }
       int count = copy.ReadUShort();
-      const int MaxRecoveredItems = 80;
       // 80 stays under the 100 cells of the 10 by 10 grid checked below.
-      if (count > MaxRecoveredItems) { warning = "Saved inventory exceeds the safe recovery capacity." + Retained; return false; }
+      if (count > ForgeStorageCapacity.MaximumRecoveryCapacity) { warning = "Saved inventory exceeds the safe recovery capacity." + Retained; return false; }
       object enumVersion = Enum.ToObject(Decoder.GetParameters()[1].ParameterType, version);
       var slots = new HashSet<int>();
       for (int i = 0; i < count; i++)
@@ -238,9 +237,9 @@ internal static class MaterialSavedItemGuard
   internal static bool CanSave(Container __instance)
   {
     var protection = __instance.GetComponent<MaterialInventoryProtection>();
-    var retained = __instance.GetComponent<MaterialBarrelStorage>();
+    var storage = __instance.GetComponent<MaterialBarrelStorage>();
     return (!protection || (!protection.Blocked && protection.LoadDepth == 0))
-      && (!retained || (!retained.SavedDataBlocked && retained.LoadDepth == 0));
+      && (!storage || (!storage.SavedDataBlocked && storage.LoadDepth == 0));
   }
 
   /// <summary>
@@ -250,11 +249,11 @@ internal static class MaterialSavedItemGuard
   internal static bool CanDestroy(WearNTear __instance)
   {
     var protection = __instance.GetComponent<MaterialInventoryProtection>();
-    var retained = __instance.GetComponent<MaterialBarrelStorage>();
-    bool loading = protection && protection.LoadDepth != 0 || (retained && retained.LoadDepth != 0);
-    bool saved = protection && protection.Blocked || (retained && retained.SavedDataBlocked);
+    var storage = __instance.GetComponent<MaterialBarrelStorage>();
+    bool loading = protection && protection.LoadDepth != 0 || (storage && storage.LoadDepth != 0);
+    bool blocked = protection && protection.Blocked || (storage && storage.SavedDataBlocked);
     bool knownEmpty = false;
-    if (saved && !loading)
+    if (blocked && !loading)
     {
       try
       {
@@ -266,7 +265,7 @@ internal static class MaterialSavedItemGuard
       catch { knownEmpty = false; }
     }
     var plugin = DynamicStorageMaterialsPlugin.Current;
-    var decision = MaterialRemovalPolicy.Evaluate(saved, loading, knownEmpty, knownEmpty, plugin && plugin.AllowDeletionOfProtectedPiles);
+    var decision = MaterialRemovalPolicy.Evaluate(blocked, loading, knownEmpty, knownEmpty, plugin && plugin.AllowDeletionOfProtectedPiles);
     if (decision == MaterialRemovalPolicy.Decision.Normal || decision == MaterialRemovalPolicy.Decision.ConfirmedEmpty) return true;
     if (decision == MaterialRemovalPolicy.Decision.Forced)
     {

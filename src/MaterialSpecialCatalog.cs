@@ -15,7 +15,7 @@ internal static class MaterialsItemCensus{
   if(exported||!ObjectDB.instance||ObjectDB.instance.m_items.Count==0)return;
   // These are recipe uses, keyed by ingredient prefab name and including every recipe, not only
   // cooking recipes.
-  try{var cooking=new Dictionary<string,HashSet<string>>(StringComparer.Ordinal);foreach(var r in ObjectDB.instance.m_recipes)if(r&&r.m_resources!=null)foreach(var req in r.m_resources)if(req?.m_resItem)Add(cooking,req.m_resItem.name,r.name);
+  try{var recipeUses=new Dictionary<string,HashSet<string>>(StringComparer.Ordinal);foreach(var r in ObjectDB.instance.m_recipes)if(r&&r.m_resources!=null)foreach(var req in r.m_resources)if(req?.m_resItem)Add(recipeUses,req.m_resItem.name,r.name);
   // Build uses are collected only when the scene prefab list exists; otherwise that column stays
   // empty.
   var building=new Dictionary<string,HashSet<string>>(StringComparer.Ordinal);if(ZNetScene.instance)foreach(var go in ZNetScene.instance.m_prefabs){var piece=go?go.GetComponent<Piece>():null;if(piece&&piece.m_resources!=null)foreach(var req in piece.m_resources)if(req?.m_resItem)Add(building,req.m_resItem.name,go.name);}
@@ -25,7 +25,7 @@ internal static class MaterialsItemCensus{
   foreach(var go in ObjectDB.instance.m_items.Where(p=>p).OrderBy(p=>p.name,StringComparer.Ordinal)){var drop=go.GetComponent<ItemDrop>();if(!drop||drop.m_itemData?.m_shared==null)continue;var s=drop.m_itemData.m_shared;string id=go.name;string dec=MaterialTrialCatalog.Validated.Contains(id)?"SUPPORTED":MaterialTrialCatalog.Requested.Contains(id)?"MISSING/INVALID":"OUTSIDE CATALOGUE / REVIEW";
   string reason=dec=="SUPPORTED"?"Exact live ObjectDB item; all three styles available; runtime transfer and visual tests pending":dec=="MISSING/INVALID"?"Explicit approved ID disabled because live validation failed":"See approved coverage audit; no admission inferred from broad item type";
   // Every field is quoted, so commas in localized names do not shift the columns.
-  csv.AppendLine(string.Join(",",new[]{id,Localization.instance.Localize(s.m_name),s.m_itemType.ToString(),s.m_maxStackSize.ToString(),s.m_icons!=null&&s.m_icons.Length>0&&s.m_icons[0]?"YES":"NO",go.GetComponentsInChildren<MeshRenderer>(true).Length.ToString(),go.GetComponentsInChildren<SkinnedMeshRenderer>(true).Length.ToString(),Uses(cooking,id),Uses(building,id),dec,reason}.Select(Quote)));}
+  csv.AppendLine(string.Join(",",new[]{id,Localization.instance.Localize(s.m_name),s.m_itemType.ToString(),s.m_maxStackSize.ToString(),s.m_icons!=null&&s.m_icons.Length>0&&s.m_icons[0]?"YES":"NO",go.GetComponentsInChildren<MeshRenderer>(true).Length.ToString(),go.GetComponentsInChildren<SkinnedMeshRenderer>(true).Length.ToString(),Uses(recipeUses,id),Uses(building,id),dec,reason}.Select(Quote)));}
   // A UTF-8 encoding without a byte order mark is used, and a UTC timestamp in the file name stops
   // a later export from overwriting an earlier one. The exported flag is set only after a
   // successful write, so a failed attempt can be retried.

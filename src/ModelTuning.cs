@@ -96,8 +96,8 @@ namespace DynamicStorageMaterials
             v.ModelReverseChance = ReadFloat(z, prefix, "ModelReverseChance", 0, 100);
             v.StrapOuterRotation = ReadFloat(z, prefix, "StrapOuterRotation", 0, 360,
                 180f);
-            v.WoodBottomLogs = ReadCount(z, prefix, "WoodBottomLogs", 20);
-            v.WoodRows = ReadCount(z, prefix, "WoodRows", 12);
+            v.WoodBottomLogs = ReadCount(z, prefix, "WoodBottomLogs", MaterialLogLayoutMath.MaximumAcross);
+            v.WoodRows = ReadCount(z, prefix, "WoodRows", MaterialLogLayoutMath.MaximumRows);
             v.WoodTwist = ReadFloat(z, prefix, "WoodTwist", 0, 100);
             v.WoodStagger = ReadFloat(z, prefix, "WoodStagger", 0, 100);
         }
@@ -110,9 +110,9 @@ namespace DynamicStorageMaterials
                 z.GetFloat(prefix + "StrapOuterRotation", 180) != 180f)
                 z.Set(prefix + "StrapOuterRotation", Mathf.Clamp(v.StrapOuterRotation, 0, 360));
             if (v.WoodBottomLogs != 0 || z.GetInt(prefix + "WoodBottomLogs", 0) != 0)
-                z.Set(prefix + "WoodBottomLogs", Mathf.Clamp(v.WoodBottomLogs, 0, 20));
+                z.Set(prefix + "WoodBottomLogs", Mathf.Clamp(v.WoodBottomLogs, 0, MaterialLogLayoutMath.MaximumAcross));
             if (v.WoodRows != 0 || z.GetInt(prefix + "WoodRows", 0) != 0)
-                z.Set(prefix + "WoodRows", Mathf.Clamp(v.WoodRows, 0, 12));
+                z.Set(prefix + "WoodRows", Mathf.Clamp(v.WoodRows, 0, MaterialLogLayoutMath.MaximumRows));
             if (v.WoodTwist != 0 || z.GetFloat(prefix + "WoodTwist", 0) != 0)
                 z.Set(prefix + "WoodTwist", Mathf.Clamp(v.WoodTwist, 0, 100));
             if (v.WoodStagger != 0 || z.GetFloat(prefix + "WoodStagger", 0) != 0)

@@ -60,13 +60,13 @@ namespace DynamicStorageMaterials
             {
                 // This list limits "Logs across", not the row count. ElderBark allows steps of 2,
                 // FineWood steps of 4, and any other log item allows 1 to 20.
-                AcceptableValueBase rows = woodGroup == "ElderBark"
+                AcceptableValueBase acrossChoices = woodGroup == "ElderBark"
                     ? new AcceptableValueList<int>(2, 4, 6, 8, 10, 12, 14, 16, 18, 20)
                     : (woodGroup == "FineWood"
                         ? new AcceptableValueList<int>(4, 8, 12, 16, 20)
                         : (AcceptableValueBase)new AcceptableValueRange<int>(1, 20));
                 woodAcross = config.Bind(section, "Logs across", MaterialLogLayoutMath.DefaultAcross(woodGroup),
-                    new ConfigDescription("Bottom row width for standalone wood piles. Finewood uses four-log sections (4/8/12/16/20); Ancient Bark uses two-piece sections (2/4/6/8/10/12/14/16/18/20). Sections extend width only; height adds one row. Frozen Branch has its own normal pile design and does not use these wood controls. Does not change item size or storage capacity.", rows,
+                    new ConfigDescription("Bottom row width for standalone wood piles. Finewood uses four-log sections (4/8/12/16/20); Ancient Bark uses two-piece sections (2/4/6/8/10/12/14/16/18/20). Sections extend width only; height adds one row. Frozen Branch has its own normal pile design and does not use these wood controls. Does not change item size or storage capacity.", acrossChoices,
                         new ConfigurationManagerAttributes { Browsable = false, IsAdvanced = advanced, Order = 82 }));
                 woodRows = config.Bind(section, "Stack height (rows)", MaterialLogLayoutMath.DefaultRows(woodGroup),
                     new ConfigDescription("Standalone stack rows. Straight rows narrow upwards; cross-stacks alternate direction. Height is limited to supported rows and display size. Ancient Bark Crate uses the same alternating pile rows on its side. No effect on other containers or storage capacity.", new AcceptableValueRange<int>(1, 12),
