@@ -81,7 +81,7 @@ namespace DynamicStorageMaterials
             Bounds area = new Bounds();
             // The first corner seeds the bounds, so the default zero-origin Bounds is never
             // enclosed.
-            bool first = false;
+            bool seeded = false;
             foreach (MeshFilter filter in filters)
             {
                 Matrix4x4 matrix = piece.worldToLocalMatrix * filter.transform.localToWorldMatrix;
@@ -92,7 +92,7 @@ namespace DynamicStorageMaterials
                     // (+, -, +), so all eight box corners are covered.
                     Vector3 sign = new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f);
                     Vector3 corner = matrix.MultiplyPoint3x4(source.center + Vector3.Scale(source.extents, sign));
-                    if (!first) { area = new Bounds(corner, Vector3.zero); first = true; } else area.Encapsulate(corner);
+                    if (!seeded) { area = new Bounds(corner, Vector3.zero); seeded = true; } else area.Encapsulate(corner);
                 }
             }
             Vector3 size; bool nativeMeasured;
@@ -129,15 +129,15 @@ namespace DynamicStorageMaterials
             {
                 styleBase = new GameObject("DSM_LegacyBarrelBase"); styleBase.layer = piece.gameObject.layer;
                 styleBase.transform.SetParent(piece, false);
-                Bounds mesh = shell.bounds;
+                Bounds shellBounds = shell.bounds;
                 // Stretches the shell mesh to the target size; for example, a target 1.2 tall over
                 // a mesh 2.4 tall gives y = 0.5.
-                Vector3 shellScale = new Vector3(target.x / Mathf.Max(.001f, mesh.size.x),
-                    mainHeight / Mathf.Max(.001f, mesh.size.y), target.z / Mathf.Max(.001f, mesh.size.z));
+                Vector3 shellScale = new Vector3(target.x / Mathf.Max(.001f, shellBounds.size.x),
+                    mainHeight / Mathf.Max(.001f, shellBounds.size.y), target.z / Mathf.Max(.001f, shellBounds.size.z));
                 styleBase.transform.localScale = shellScale;
                 // Subtracts the scaled mesh centre so the shell's bounds centre lands on
                 // baseCenter.
-                styleBase.transform.localPosition = baseCenter - Vector3.Scale(mesh.center, shellScale);
+                styleBase.transform.localPosition = baseCenter - Vector3.Scale(shellBounds.center, shellScale);
                 styleBase.AddComponent<MeshFilter>().sharedMesh = shell;
                 styleBase.AddComponent<MeshRenderer>().sharedMaterial = barrelMaterial;
             }
@@ -163,8 +163,8 @@ namespace DynamicStorageMaterials
                 {
                     Mesh source = filter.sharedMesh; MeshRenderer renderer = filter.GetComponent<MeshRenderer>();
                     var combines = new List<CombineInstance>(); var effectMaterials = new List<Material>();
-                    Matrix4x4 pieceToFilter = piece.worldToLocalMatrix * filter.transform.localToWorldMatrix;
-                    Matrix4x4 newToPiece = filter.transform.worldToLocalMatrix * piece.localToWorldMatrix;
+                    Matrix4x4 filterToPiece = piece.worldToLocalMatrix * filter.transform.localToWorldMatrix;
+                    Matrix4x4 pieceToFilter = filter.transform.worldToLocalMatrix * piece.localToWorldMatrix;
                     // Moves the pile's bottom centre to the origin, scales it by fit, then places
                     // it at the pivot.
                     Matrix4x4 arrangement = Matrix4x4.Translate(pivot) * Matrix4x4.Scale(Vector3.one * fit) * Matrix4x4.Translate(-anchor);
@@ -173,7 +173,7 @@ namespace DynamicStorageMaterials
                     {
                         // Maps filter space into piece space, arranges the pile there, then maps
                         // back, so the filter's own transform stays unchanged.
-                        combines.Add(new CombineInstance { mesh = source, subMeshIndex = sub, transform = newToPiece * arrangement * pieceToFilter });
+                        combines.Add(new CombineInstance { mesh = source, subMeshIndex = sub, transform = pieceToFilter * arrangement * filterToPiece });
                         // Each submesh gets one material. The last material is reused when there
                         // are fewer materials than submeshes, and the barrel material is used when
                         // there are none.
@@ -189,7 +189,7 @@ namespace DynamicStorageMaterials
                     // recorded filter, and the catch then restores everything.
                     originals.Add(filter, source); materials.Add(renderer, old); bounds.Add(renderer, renderer.localBounds);
                     filter.sharedMesh = combined; renderer.sharedMaterials = effectMaterials.ToArray(); renderer.localBounds = renderBounds;
-                    Matrix4x4 effectTransform = newToPiece * arrangement * pieceToFilter;
+                    Matrix4x4 effectTransform = pieceToFilter * arrangement * filterToPiece;
                     MaterialItemEffects.TransformAnchors(filter, effectTransform);
                     effectTransforms.Add(filter, effectTransform);
                 }

@@ -94,11 +94,11 @@ namespace DynamicStorageMaterials
             // Right Ctrl drops every override. A debugVisible of -1 means "follow the real fill
             // level" again.
             if (Input.GetKeyDown(KeyCode.RightControl)) { debugVisible = -1; debugOn.Clear(); debugOff.Clear(); }
-            int stage = Input.GetKeyDown(KeyCode.RightBracket) ? 1 : Input.GetKeyDown(KeyCode.LeftBracket) ? -1 : 0;
+            int step = Input.GetKeyDown(KeyCode.RightBracket) ? 1 : Input.GetKeyDown(KeyCode.LeftBracket) ? -1 : 0;
             // The first bracket press starts from the number of stages shown right now, not from
             // zero. Example: 3 of 8 stages active, "]" gives 4. The result is held to
             // 0..piles.Count, so "[" at 0 and "]" at the last stage change nothing.
-            if (stage != 0) debugVisible = Mathf.Clamp((debugVisible < 0 ? piles.Count(p => p && p.activeSelf) : debugVisible) + stage, 0, piles.Count);
+            if (step != 0) debugVisible = Mathf.Clamp((debugVisible < 0 ? piles.Count(p => p && p.activeSelf) : debugVisible) + step, 0, piles.Count);
             // Selection stays within 0..piles.Count-1. A layer index never goes out of range for
             // the debugOn and debugOff sets.
             if (Input.GetKeyDown(KeyCode.LeftArrow)) debugSelected = Mathf.Max(0, debugSelected - 1);
@@ -502,15 +502,15 @@ namespace DynamicStorageMaterials
                 // A percentage fullness is turned into a slot count. Example: a 4×5 inventory at
                 // "50%" gives ceil(20 × 0.5) = 10, so "10 slots". The percentage is clamped to
                 // 10..100 and the count is never below 1.
-                string? count = state.Fullness;
-                if (float.TryParse((count ?? "").TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out float percent))
+                string? looksFullAt = state.Fullness;
+                if (float.TryParse((looksFullAt ?? "").TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out float percent))
                 {
                     int slots = Mathf.Max(1, Mathf.CeilToInt(inventory.GetWidth() * inventory.GetHeight() * Mathf.Clamp(percent, 10f, 100f) / 100f));
-                    count = slots + " slots";
+                    looksFullAt = slots + " slots";
                 }
                 ForgeStorageCapacity? capacity = GetComponent<ForgeStorageCapacity>();
                 // Without a ForgeStorageCapacity component the fill stays 0.
-                fill = capacity ? capacity.GetVisualFillPercentage(inventory, "Occupied Slots", count) : 0f;
+                fill = capacity ? capacity.GetVisualFillPercentage(inventory, "Occupied Slots", looksFullAt) : 0f;
             }
             if (occupied) fill = MaterialFullnessDebug.Fill(inventory, fill);
             // A full preview shows every stage, whatever the real contents are.
@@ -520,9 +520,9 @@ namespace DynamicStorageMaterials
                 : 0;
             // Debug overrides exist only while the mesh debug hover is on. Turning it off resets
             // them, so a stale selection can't persist.
-            bool editorOpen = DynamicStorageMaterialsPlugin.Current != null && DynamicStorageMaterialsPlugin.Current.ShowMeshDebugHover;
-            if (!editorOpen) { debugVisible = -1; debugOn.Clear(); debugOff.Clear(); }
-            if (editorOpen && debugVisible >= 0) visible = debugVisible;
+            bool meshDebugHover = DynamicStorageMaterialsPlugin.Current != null && DynamicStorageMaterialsPlugin.Current.ShowMeshDebugHover;
+            if (!meshDebugHover) { debugVisible = -1; debugOn.Clear(); debugOff.Clear(); }
+            if (meshDebugHover && debugVisible >= 0) visible = debugVisible;
             // Coins never show stages here.
             if (group == "Coins")
             {
@@ -568,7 +568,7 @@ namespace DynamicStorageMaterials
                 }
             }
             else for (int i = 0; i < piles.Count; i++)
-                if (piles[i]) piles[i].SetActive((!editorOpen || !debugOff.Contains(i)) && (i < visible || (editorOpen && debugOn.Contains(i))));
+                if (piles[i]) piles[i].SetActive((!meshDebugHover || !debugOff.Contains(i)) && (i < visible || (meshDebugHover && debugOn.Contains(i))));
             if (curatedSupport) curatedSupport.Apply();
             if (fillSurface) fillSurface.SetActive(visible > 0);
             // The empty marker only marks an empty pile style. Barrels and crates show their own
@@ -913,7 +913,7 @@ namespace DynamicStorageMaterials
         /// </summary>
         internal static bool TryBoundsIn(Transform root, Transform space, out Bounds bounds)
         {
-            bounds = default; bool first = false;
+            bounds = default; bool found = false;
             foreach (MeshFilter filter in root.GetComponentsInChildren<MeshFilter>(true))
             {
                 MeshRenderer renderer = filter.GetComponent<MeshRenderer>();
@@ -925,11 +925,11 @@ namespace DynamicStorageMaterials
                     Vector3 corner = local.center + Vector3.Scale(local.extents,
                         new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                     Vector3 point = matrix.MultiplyPoint3x4(corner);
-                    if (!first) { bounds = new Bounds(point, Vector3.zero); first = true; }
+                    if (!found) { bounds = new Bounds(point, Vector3.zero); found = true; }
                     else bounds.Encapsulate(point);
                 }
             }
-            return first;
+            return found;
         }
     }
 }

@@ -71,7 +71,7 @@ internal static class MaterialBossDisplay {
             var p=item.localPosition;item.localPosition=new Vector3(p.x*state.BarrelScale*state.LayoutWidth,p.y*state.BarrelScale*state.BarrelHeight,p.z*state.BarrelScale*state.LayoutDepth);item.localScale*=state.ModelScale;
             if(hadCenter&&MaterialBarrelAppearance.TryBoundsIn(item,item.parent,out rendered))item.localPosition+=anchor-rendered.center;
             // Boss Rewards uses the configured Y, scaled by height, as its floor instead of the
-            // measured ground. Line 56 then resets that floor to 0 anyway.
+            // measured ground. The final loose check then sets that floor to 0 anyway.
             float ground;if(loose?MaterialRewardGrounding.TryFloor(ids[i],item,parent,out ground):MaterialGrounding.TryFloor(item,parent,out ground))floor=Mathf.Min(floor,loose?MaterialBossMiniSettings.Capture(ids[i]).Y*state.BarrelScale*state.BarrelHeight:ground);}
         MaterialCuratedPileSupport.Bind(contents.transform,group,stages,state.BarrelScale*state.BarrelHeight);
         // Item effects are attached only to the first copy of each item, the stage whose name ends

@@ -38,7 +38,7 @@ internal static class MaterialBossMiniSettings {
         static readonly string[] Names={"Position X","Position Y","Position Z","Layout Scale","Layout Width","Layout Depth","Group Heading","Model Scale","Model Pitch","Model Yaw","Model Roll","Model Scale Variation %","Model 180 Degree Reverse Chance %"};
         static readonly float[] Min={-5,-2,-5,.1f,.1f,.1f,-180,.1f,-180,-180,-180,0,0};
         static readonly float[] Max={5,2,5,4,4,4,180,4,180,180,180,50,100};
-        readonly float[] defaults; readonly ConfigEntry<float>[] values=new ConfigEntry<float>[13];
+        readonly float[] defaults; readonly ConfigEntry<float>[] values=new ConfigEntry<float>[Names.Length];
         internal Settings(ConfigFile config,string id){
             var defaultTuning=MaterialBossMiniDefaults.Capture(id);
             defaults=new[]{defaultTuning.X,defaultTuning.Y,defaultTuning.Z,defaultTuning.LayoutScale,defaultTuning.Width,defaultTuning.Depth,defaultTuning.Heading,defaultTuning.ModelScale,0f,0f,0f,0f,0f};

@@ -31,7 +31,7 @@ namespace DynamicStorageMaterials
             // stacks all pieces at the origin.
             for (int i = 0; i < count; i++) { Vector3 packedPosition = Vector3.zero; float orbit = 0f; if (style == "Barrel" && i > 0) { float angle = ring[i - 1] * 60f * Mathf.Deg2Rad; float orbitRadius = Mathf.Max(flatBounds.size.x, flatBounds.size.z) * 0.86f; packedPosition = new Vector3(Mathf.Cos(angle) * orbitRadius, 0f, Mathf.Sin(angle) * orbitRadius); orbit = ring[i - 1] * 60f; } else if (style == "Crate") packedPosition = new Vector3(gx[i] * flatBounds.size.x * 0.88f, 0f, gz[i] * flatBounds.size.z * 0.88f);
                 GameObject stage = new GameObject("DSM_RestingShell_" + (i + 1)) { layer = holder.gameObject.layer }; stage.transform.SetParent(holder, false); stage.transform.localPosition = packedPosition;
-                GameObject solid = new GameObject("DSM_RestingShellAnchor") { layer = holder.gameObject.layer }; solid.transform.SetParent(stage.transform, false);
+                GameObject anchor = new GameObject("DSM_RestingShellAnchor") { layer = holder.gameObject.layer }; anchor.transform.SetParent(stage.transform, false);
                 // Orbit yaw is applied last, so each barrel piece faces outward along its own slot
                 // angle.
                 Quaternion rotation = Quaternion.Euler(0, orbit, 0) * ModelTuning.Rotation(tuning, model.name, i, tuning.ModelReverseChance) * flat;
@@ -39,8 +39,8 @@ namespace DynamicStorageMaterials
                 Bounds bounds = BoundsFor(template, rotation, model.name);
                 // Offsetting by the scaled bounds centre in x and z, and the scaled minimum in y,
                 // puts the rotated piece's lowest point on the stage origin, centred over it.
-                solid.transform.localRotation = rotation; solid.transform.localScale = Vector3.one * scale; solid.transform.localPosition = new Vector3(-bounds.center.x * scale, -bounds.min.y * scale, -bounds.center.z * scale);
-                template.Build(solid.transform); stages.Add(stage.transform);
+                anchor.transform.localRotation = rotation; anchor.transform.localScale = Vector3.one * scale; anchor.transform.localPosition = new Vector3(-bounds.center.x * scale, -bounds.min.y * scale, -bounds.center.z * scale);
+                template.Build(anchor.transform); stages.Add(stage.transform);
             }
             return true;
         }
@@ -50,7 +50,7 @@ namespace DynamicStorageMaterials
         /// rotated hull of those points, so its size tracks the same points Seat tests.
         /// </summary>
         private static Bounds BoundsFor(MaterialFabricTemplate template, Quaternion rotation, string id)
-        { if (id != "Carapace") return template.MeasureGeometry(rotation); Bounds service = new Bounds(rotation * Supports[0], Vector3.zero); for (int i = 1; i < Supports.Length; i++) service.Encapsulate(rotation * Supports[i]); return service; }
+        { if (id != "Carapace") return template.MeasureGeometry(rotation); Bounds supportBounds = new Bounds(rotation * Supports[0], Vector3.zero); for (int i = 1; i < Supports.Length; i++) supportBounds.Encapsulate(rotation * Supports[i]); return supportBounds; }
 
         internal static readonly Vector3[] Supports = {
 new Vector3(-0.392687f, 0.161090f, 0.311526f), new Vector3(-0.383703f, 0.046383f, 0.086912f), new Vector3(-0.366690f, -0.092960f, -0.086438f), new Vector3(-0.342112f, -0.001776f, -0.006046f), new Vector3(-0.330381f, 0.347257f, 0.261503f), new Vector3(-0.321588f, 0.159069f, 0.243929f), new Vector3(-0.314231f, 0.065131f, 0.059982f), new Vector3(-0.300298f, -0.048983f, -0.081981f), new Vector3(-0.298485f, 0.169940f, -0.017077f), new Vector3(-0.290536f, 0.134280f, -0.084288f), new Vector3(-0.282413f, -0.020785f, -0.242600f), new Vector3(-0.280170f, 0.025691f, -0.016145f), new Vector3(-0.270563f, 0.311529f, 0.202963f), new Vector3(-0.259078f, -0.012528f, -0.159345f), new Vector3(-0.234751f, -0.007683f, -0.259632f), new Vector3(-0.221738f, 0.002640f, -0.187313f), new Vector3(-0.196025f, 0.014684f, -0.150305f), new Vector3(-0.192247f, 0.020854f, -0.223817f), new Vector3(-0.161541f, 0.230080f, -0.049393f), new Vector3(-0.157282f, 0.373134f, 0.195798f), new Vector3(-0.152898f, 0.014818f, -0.288882f), new Vector3(-0.150491f, 0.129741f, -0.132641f), new Vector3(-0.128805f, 0.332720f, 0.149154f), new Vector3(-0.124321f, 0.036175f, -0.252282f), new Vector3(-0.005858f, 0.065131f, 0.059982f), new Vector3(0.000000f, -0.005418f, -0.435171f), new Vector3(0.000000f, 0.022709f, -0.367574f), new Vector3(0.000000f, 0.140177f, -0.186235f), new Vector3(0.000000f, 0.264217f, -0.079138f), new Vector3(-0.000000f, 0.348838f, 0.097589f), new Vector3(-0.000000f, 0.392814f, 0.132833f), new Vector3(0.125215f, 0.039281f, -0.247772f), new Vector3(0.128805f, 0.332720f, 0.149154f), new Vector3(0.150491f, 0.129741f, -0.132641f), new Vector3(0.152898f, 0.014818f, -0.288882f), new Vector3(0.157282f, 0.373134f, 0.195798f), new Vector3(0.161541f, 0.230080f, -0.049393f), new Vector3(0.192247f, 0.020854f, -0.223817f), new Vector3(0.196025f, 0.014684f, -0.150305f), new Vector3(0.234751f, -0.007683f, -0.259632f), new Vector3(0.239363f, -0.015217f, -0.169867f), new Vector3(0.253628f, -0.004091f, -0.147180f), new Vector3(0.270563f, 0.311529f, 0.202963f), new Vector3(0.280170f, 0.025691f, -0.016145f), new Vector3(0.282413f, -0.020785f, -0.242600f), new Vector3(0.290536f, 0.134280f, -0.084288f), new Vector3(0.298485f, 0.169940f, -0.017077f), new Vector3(0.300298f, -0.048983f, -0.081981f), new Vector3(0.314231f, 0.065131f, 0.059982f), new Vector3(0.321588f, 0.159069f, 0.243929f), new Vector3(0.330381f, 0.347257f, 0.261503f), new Vector3(0.342112f, -0.001776f, -0.006046f), new Vector3(0.366690f, -0.092960f, -0.086438f), new Vector3(0.383703f, 0.046383f, 0.086912f), new Vector3(0.392687f, 0.161090f, 0.311526f)
@@ -70,8 +70,8 @@ new Vector3(-0.392687f, 0.161090f, 0.311526f), new Vector3(-0.383703f, 0.046383f
         /// </summary>
         internal static void Seat(IEnumerable<Transform> stages, Transform space, GameObject surface, string model)
         {
-            if (!surface || model != "Carapace") return; MeshFilter shell = surface.GetComponent<MeshFilter>(); if (!shell || !shell.sharedMesh || !shell.sharedMesh.isReadable) return;
-            Vector3[] surfaceVertices = shell.sharedMesh.vertices; int[] triangles = shell.sharedMesh.triangles;
+            if (!surface || model != "Carapace") return; MeshFilter surfaceFilter = surface.GetComponent<MeshFilter>(); if (!surfaceFilter || !surfaceFilter.sharedMesh || !surfaceFilter.sharedMesh.isReadable) return;
+            Vector3[] surfaceVertices = surfaceFilter.sharedMesh.vertices; int[] triangles = surfaceFilter.sharedMesh.triangles;
             foreach (Transform stage in stages)
             {
                 MeshFilter[] visuals = stage.GetComponentsInChildren<MeshFilter>(true); if (visuals.Length == 0) continue;

@@ -48,7 +48,7 @@ static class MaterialComponentsDisplay
             return;
         // Every list from index 4 on is treated as cogs and each piece is scaled on its own.
         foreach (var cog in alternatives.GetRange(4, alternatives.Count - 4)
-            .ConvertAll(x => x).SelectMany(x => x))
+            .SelectMany(x => x))
         {
             if (!MaterialBarrelAppearance.TryBoundsIn(cog, space, out var before))
                 continue;

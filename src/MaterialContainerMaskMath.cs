@@ -66,8 +66,8 @@ static class MaterialContainerMaskMath
             {
                 // Where the ray along the direction crosses this edge.
                 var start = hull[e];
-                var direction2 = hull[(e + 1) % hull.Count] - start;
-                var sweep = Cross(direction, direction2);
+                var edge = hull[(e + 1) % hull.Count] - start;
+                var sweep = Cross(direction, edge);
                 // An edge parallel to the ray only counts if it lies on the ray's line, taking its
                 // start's projection as reach.
                 if (Mathf.Abs(sweep) < 1e-6f)
@@ -77,7 +77,7 @@ static class MaterialContainerMaskMath
                     continue;
                 }
                 var along = Cross(start, direction) / sweep;
-                var across = Cross(start, direction2) / sweep;
+                var across = Cross(start, edge) / sweep;
                 // along must fall within the edge, with a small tolerance at its ends, and across
                 // must point forward along the ray.
                 if (along < -1e-5f || along > 1f + 1e-5f || across < 0f)

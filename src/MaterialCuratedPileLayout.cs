@@ -24,7 +24,7 @@ internal sealed class MaterialCuratedPose
 // item rests on; -1 means the floor.
 internal static class MaterialCuratedPileLayout
 {
-    private static readonly MaterialCuratedPose[] Group0 = new[]
+    private static readonly MaterialCuratedPose[] BossRewardPoses = new[]
     {
         new MaterialCuratedPose("HardAntler", 0, -0.43638793f, 0.1423941f, -0.019133043f, 0.013569946f, 0.002079422f, 0.0049210303f, 0.99989367f, -1),
         new MaterialCuratedPose("HardAntler", 1, -0.27638793f, 0.11106739f, -0.0041330415f, 0.010333704f, -0.4103825f, 0.01007842f, 0.91179925f, -1),
@@ -50,25 +50,25 @@ internal static class MaterialCuratedPileLayout
     };
 
     /// <summary>
-    /// Appends three Boss Summoning items to the boss rewards, each set keeping Group1's layout
+    /// Appends three Boss Summoning items to the boss rewards, each set keeping BossSummoningPoses's layout
     /// relative to its copy 0, which is moved to (ox, oz). Only copies 0 to 2 are taken, and all of
     /// them rest on the floor.
     /// </summary>
     private static MaterialCuratedPose[] Combine()
     {
-        var list = new System.Collections.Generic.List<MaterialCuratedPose>(Group0);
+        var list = new System.Collections.Generic.List<MaterialCuratedPose>(BossRewardPoses);
         string[] ids = { "WitheredBone", "DragonEgg", "GoblinTotem" };
         float[] ox = { -0.65f, -0.65f, 0.38f };
         float[] oz = { -0.42f, -0.96f, -0.62f };
         for (int i = 0; i < ids.Length; i++)
         {
-            // This runs from a static initialiser declared after Group1, so Group1 is already
+            // This runs from a static initialiser declared after BossSummoningPoses, so BossSummoningPoses is already
             // filled in by the time Combined is built.
-            MaterialCuratedPose reference = System.Array.Find(Group1,
+            MaterialCuratedPose reference = System.Array.Find(BossSummoningPoses,
                 p => p.Id == ids[i] && p.Copy == 0)!;
             for (int copy = 0; copy < 3; copy++)
             {
-                MaterialCuratedPose p = System.Array.Find(Group1,
+                MaterialCuratedPose p = System.Array.Find(BossSummoningPoses,
                     q => q.Id == ids[i] && q.Copy == copy)!;
                 list.Add(new MaterialCuratedPose(
                     p.Id, copy, p.X - reference.X + ox[i], p.Y,
@@ -85,8 +85,8 @@ internal static class MaterialCuratedPileLayout
     internal static MaterialCuratedPose[] Poses(string group)
     {
         return group == "Boss Rewards" ? Combined :
-            group == "Boss Summoning" ? Group1 :
-            group == "Vendor Items" ? Group2 : System.Array.Empty<MaterialCuratedPose>();
+            group == "Boss Summoning" ? BossSummoningPoses :
+            group == "Vendor Items" ? VendorItemPoses : System.Array.Empty<MaterialCuratedPose>();
     }
 
     internal static MaterialCuratedPose Get(string group, string id, int copy)
@@ -149,7 +149,7 @@ internal static class MaterialCuratedPileLayout
         return result;
     }
 
-    private static readonly MaterialCuratedPose[] Group1 = new[]
+    private static readonly MaterialCuratedPose[] BossSummoningPoses = new[]
     {
         new MaterialCuratedPose("WitheredBone", 0, 0.215f, 0.015977377f, -0.255f, 0.013103798f, -0.0060163965f, -0.9702542f, -0.24165879f, -1),
         new MaterialCuratedPose("WitheredBone", 1, 0.27f, 0.016129663f, -0.2f, -0.7407237f, -0.19689147f, 0.61689365f, 0.17889751f, -1),
@@ -171,7 +171,7 @@ internal static class MaterialCuratedPileLayout
         new MaterialCuratedPose("DragonEgg", 5, -0.26f, 0.3035101f, 0.1f, -0.76733196f, 0.19613911f, 0.06178487f, -0.60738266f, 16, 15, 14, 13, 12),
     };
 
-    private static readonly MaterialCuratedPose[] Group2 = new[]
+    private static readonly MaterialCuratedPose[] VendorItemPoses = new[]
     {
         new MaterialCuratedPose("ScytheHandle", 0, 0.09033301f, 0.0033133572f, -0.033978567f, 0.17013207f, -0.16541693f, 0.6965054f, -0.6771798f, -1),
         new MaterialCuratedPose("FireworksRocket_White", 0, 0.0039198105f, 0.017431064f, -0.23381802f, -0.030677753f, 0.03229249f, -0.68591535f, 0.72631687f, -1),

@@ -261,21 +261,21 @@ namespace DynamicStorageMaterials
             var result = new MaterialFabricTemplate();
             // The owner component holds the generated meshes so they are released together. If any
             // part fails, everything made so far is released and null is returned.
-            var readable = owner.gameObject.AddComponent<MaterialDisplayRollMesh>();
+            var meshOwner = owner.gameObject.AddComponent<MaterialDisplayRollMesh>();
             foreach (var part in parts)
             {
-                var source = MaterialDisplayRollMesh.Jute(
+                var tube = MaterialDisplayRollMesh.Jute(
                     part.Mesh, Matrix4x4.TRS(
                         part.Position, part.Rotation, part.Scale));
-                if (!source)
+                if (!tube)
                 {
-                    readable.Release();
+                    meshOwner.Release();
                     return null;
                 }
-                readable.Own(source);
+                meshOwner.Own(tube);
                 result.parts.Add(new Part
                 {
-                    Mesh = source,
+                    Mesh = tube,
                     Materials = part.Materials,
                     Position = Vector3.zero,
                     Rotation = Quaternion.identity,
@@ -376,26 +376,26 @@ namespace DynamicStorageMaterials
                 int layer = Layer(slot);
                 // Each layer has its own base heading. The second fang of a pair is turned 180
                 // degrees, and jitter uses slot / 2 so both fangs in a pair share it.
-                float lay = (layer == 0 ? 18f : layer == 1 ? -45f : 72f)
+                float heading = (layer == 0 ? 18f : layer == 1 ? -45f : 72f)
                     + MaterialFabricStackMath.Signed(
                         model.name, slot / 2, 51) * 14f + (slot % 2 * 180f);
-                var layaround = Quaternion.Euler(0f, lay, 0f)
+                var headingRotation = Quaternion.Euler(0f, heading, 0f)
                     * template.FlatRotation;
                 var itemRotation = ModelTuning.Rotation(
                     tuning, model.name, slot, tuning.ModelReverseChance)
-                    * layaround;
+                    * headingRotation;
                 float scale = ModelTuning.Size(
                     model.name, slot, Count, tuning.ModelScaleVariation);
                 // The bounds are re-measured after the final rotation, because the footprint
                 // changes with the heading.
                 var measured = template.MeasureGeometry(itemRotation);
-                var tier = new GameObject("DSM_FangSlot_" + (slot + 1).ToString("00"));
-                tier.layer = holder.gameObject.layer;
-                tier.transform.SetParent(holder, false);
-                tier.transform.localPosition = Vector3.Scale(Slot(slot), spacing);
+                var slotObject = new GameObject("DSM_FangSlot_" + (slot + 1).ToString("00"));
+                slotObject.layer = holder.gameObject.layer;
+                slotObject.transform.SetParent(holder, false);
+                slotObject.transform.localPosition = Vector3.Scale(Slot(slot), spacing);
                 var anchor = new GameObject("DSM_FangModelAnchor");
                 anchor.layer = holder.gameObject.layer;
-                anchor.transform.SetParent(tier.transform, false);
+                anchor.transform.SetParent(slotObject.transform, false);
                 anchor.transform.localRotation = itemRotation;
                 anchor.transform.localScale = Vector3.one * scale;
                 // Centre the model's footprint on the slot and rest its bottom on it.
@@ -404,7 +404,7 @@ namespace DynamicStorageMaterials
                     -measured.min.y * scale,
                     -measured.center.z * scale);
                 template.Build(anchor.transform);
-                stages.Add(tier.transform);
+                stages.Add(slotObject.transform);
             }
             return true;
         }

@@ -23,26 +23,26 @@ internal static class MaterialFabricStack
         // collapse on tiny meshes.
         float across=Mathf.Max(.03f,flatBounds.size.x*.45f);
         // Each layer rises 72% of the flat height, at least 0.025.
-        float reserved=Mathf.Max(.025f,flatBounds.size.y*.72f);
+        float layerHeight=Mathf.Max(.025f,flatBounds.size.y*.72f);
         // Always ten slots; the caller chooses how many to show.
-        for(int index=0;index<10;index++)
+        for(int index=0;index<MaterialFabricStackMath.Count;index++)
         {
             GameObject slot=Node("DSM_FabricSlot_"+(index+1).ToString("00"),holder);
             slot.transform.localPosition=new Vector3(MaterialFabricStackMath.X(index)*across,
-                MaterialFabricStackMath.Layer(index)*reserved,0);
-            Transform rotation=Node("DSM_FabricModelAnchor",slot.transform).transform;
+                MaterialFabricStackMath.Layer(index)*layerHeight,0);
+            Transform anchor=Node("DSM_FabricModelAnchor",slot.transform).transform;
             // Yaw and roll use the model name and slot as seed, so a stack looks the same each
             // time it is built.
             float yaw=MaterialFabricStackMath.Signed(model.name,index,2)*4;
             if(MaterialFabricStackMath.Unit(model.name,index,4)*100f<tuning.ModelReverseChance)yaw+=180;
             float roll=MaterialFabricStackMath.Signed(model.name,index,3)*4;
             Quaternion combined=Quaternion.Euler(0,yaw,roll)*flat;
-            float scale=ModelTuning.Size(model.name,index,10,tuning.ModelScaleVariation);
+            float scale=ModelTuning.Size(model.name,index,MaterialFabricStackMath.Count,tuning.ModelScaleVariation);
             Vector3 pivot=display.Bounds.center*scale;
             // The anchor is moved back by the rotated pivot so the piece turns about its centre,
             // not its origin.
-            rotation.localRotation=combined;rotation.localPosition=-(combined*pivot);
-            Transform pivotNode=Node("DSM_FabricCentrePivot",rotation).transform;
+            anchor.localRotation=combined;anchor.localPosition=-(combined*pivot);
+            Transform pivotNode=Node("DSM_FabricCentrePivot",anchor).transform;
             pivotNode.localPosition=pivot;
             Transform visual=Node("DSM_FabricVisualOffset",pivotNode).transform;
             visual.localPosition=-pivot;visual.localScale=Vector3.one*scale;

@@ -494,15 +494,15 @@ namespace DynamicStorageMaterials
                 }
             }
 
-            var light = new GameObject("DSM_ItemGlow_BlackCore")
+            var lightObject = new GameObject("DSM_ItemGlow_BlackCore")
             {
                 layer = parent.gameObject.layer
             };
-            light.transform.SetParent(parent, false);
+            lightObject.transform.SetParent(parent, false);
             // The glow is centred on the mesh bounds instead of taking a position from the prefab,
             // since BlackCore gets no native light here.
-            light.transform.localPosition = displayed.sharedMesh.bounds.center;
-            var point = light.AddComponent<Light>();
+            lightObject.transform.localPosition = displayed.sharedMesh.bounds.center;
+            var point = lightObject.AddComponent<Light>();
             point.type = LightType.Point;
             point.color = color;
             point.intensity = 0.64f;

@@ -79,12 +79,12 @@ internal static class MaterialLeatherStrapsLayout
         float across=Mathf.Max(0.030f,Mathf.Max(geometry.size.x*1.15f,geometry.size.z*1.8f));
         Vector3 spacing=new(across,Mathf.Max(0.025f,geometry.size.y*0.75f),across);
         // Lane order centre, left, right so slots fill from the middle outwards.
-        int[] across3={0,-1,1};
+        int[] laneOrder={0,-1,1};
         for(int i=0;i<18;i++)
         {
-            int lane=across3[i%3]; GameObject root=Node($"DSM_InwardStrapSlot_{i+1:00}",holder);
+            int lane=laneOrder[i%3]; GameObject root=Node($"DSM_InwardStrapSlot_{i+1:00}",holder);
             // Nine slots per layer in a 3×3 grid; slots 9 to 17 form the second layer.
-            root.transform.localPosition=Vector3.Scale(new(lane,i/9,across3[(i%9)/3]),spacing);
+            root.transform.localPosition=Vector3.Scale(new(lane,i/9,laneOrder[(i%9)/3]),spacing);
             GameObject target=Node("DSM_InwardStrapModelAnchor",root.transform);
             // Right-lane coils keep their roll, while centre and left lanes turn a half circle so
             // the coils face inwards.
@@ -102,14 +102,14 @@ internal static class MaterialLeatherStrapsLayout
         out List<Transform> stages,out string diagnostic)
     {
         stages=new(); diagnostic="";
-        MaterialFabricTemplate? cells=MaterialFabricTemplate.Capture(model);
-        if(cells==null) { diagnostic="Native strap model unavailable; stored items remain accessible."; return false; }
-        Bounds geometry=cells.MeasureGeometry(ModelTuning.Rotation(tuning,model.name,0,0f));
+        MaterialFabricTemplate? template=MaterialFabricTemplate.Capture(model);
+        if(template==null) { diagnostic="Native strap model unavailable; stored items remain accessible."; return false; }
+        Bounds geometry=template.MeasureGeometry(ModelTuning.Rotation(tuning,model.name,0,0f));
         // Ring spacing is 74% of the widest horizontal extent, at least 0.03.
         float radius=Mathf.Max(0.030f,Mathf.Max(geometry.size.x,geometry.size.z)*0.74f);
         // Inner ring order alternates opposite sides so partial fills stay balanced: 0°, 180°,
         // 60°, 240°, and so on.
-        int[] opposite={0,3,1,4,2,5};
+        int[] innerRing={0,3,1,4,2,5};
         // Outer ring slots sit every 30° and are visited in a spread order for the same reason.
         int[] outerRing={0,4,8,2,6,10,1,5,9,3,7,11};
         for(int logical=0;logical<19;logical++)
@@ -117,7 +117,7 @@ internal static class MaterialLeatherStrapsLayout
             // Slot 0 is the centre, slots 1 to 6 the inner ring, and slots 7 to 18 the outer ring
             // at twice the radius.
             bool outward=logical>=7;
-            float angle=logical==0?0f:outward?outerRing[logical-7]*30f:opposite[logical-1]*60f;
+            float angle=logical==0?0f:outward?outerRing[logical-7]*30f:innerRing[logical-1]*60f;
             float distance=logical==0?0f:radius*(outward?2f:1f);
             float radians=angle*Mathf.Deg2Rad;
             GameObject ring=Node($"DSM_StrapRing_{logical+1}",holder);
@@ -126,14 +126,14 @@ internal static class MaterialLeatherStrapsLayout
             // Each coil is yawed so it faces back towards the centre.
             Quaternion rotation=Quaternion.Euler(0f,180f-angle,0f)*ModelTuning.Rotation(tuning,model.name,logical,tuning.ModelReverseChance);
             float scale=ModelTuning.Size(model.name,logical,19,tuning.ModelScaleVariation);
-            Bounds oriented=cells.MeasureGeometry(rotation);
+            Bounds oriented=template.MeasureGeometry(rotation);
             target.transform.localRotation=rotation; target.transform.localScale=Vector3.one*scale;
-            Vector3 pivot=model.name=="Leatherstraps"?CoilPivot:cells.Bounds.center;
+            Vector3 pivot=model.name=="Leatherstraps"?CoilPivot:template.Bounds.center;
             Vector3 rotatedPivot=rotation*(pivot*scale);
             // Vertical offset uses the oriented bounds' minimum so each coil rests on the floor
             // whatever its rotation.
             target.transform.localPosition=new(-rotatedPivot.x,-oriented.min.y*scale,-rotatedPivot.z);
-            cells.Build(target.transform); stages.Add(ring.transform);
+            template.Build(target.transform); stages.Add(ring.transform);
         }
         return true;
     }

@@ -18,16 +18,16 @@ internal static class MaterialLiveTuning
         // Without server forcing, or for an unnamed group, the player's saved state is used
         // unchanged.
         if(!Enabled||string.IsNullOrEmpty(group)) return saved;
-        AppearanceSnapshot? pileDefault=MaterialPileDisplay.Configuration(group);
-        if(pileDefault==null) return saved;
+        AppearanceSnapshot? configured=MaterialPileDisplay.Configuration(group);
+        if(configured==null) return saved;
         // Works on a copy so the saved state itself is never changed by the server values.
         MaterialBarrelAppearanceState effective=saved.Copy();
-        effective.Preset=pileDefault.Preset; effective.Layout=pileDefault.Shape; effective.Model=pileDefault.Model;
-        effective.Material=pileDefault.Material; effective.Finish=pileDefault.Finish;
-        effective.BarrelScale=pileDefault.LayoutScale; effective.BarrelHeight=pileDefault.LayoutHeight;
+        effective.Preset=configured.Preset; effective.Layout=configured.Shape; effective.Model=configured.Model;
+        effective.Material=configured.Material; effective.Finish=configured.Finish;
+        effective.BarrelScale=configured.LayoutScale; effective.BarrelHeight=configured.LayoutHeight;
         // Top offset applies only to piles; other styles get zero.
-        effective.ModelScale=pileDefault.ModelScale; effective.TopOffset=effective.Style=="Pile"?pileDefault.VisualVerticalOffset:0f; effective.Fullness=pileDefault.LooksFullAt;
-        ModelTuning.Copy(pileDefault,effective);
+        effective.ModelScale=configured.ModelScale; effective.TopOffset=effective.Style=="Pile"?configured.VisualVerticalOffset:0f; effective.Fullness=configured.LooksFullAt;
+        ModelTuning.Copy(configured,effective);
         // Per-player custom transforms and random variations are reset so every peer rolls the
         // same result.
         effective.CustomScale=effective.Length=effective.Width=effective.Thickness=1f;

@@ -30,8 +30,8 @@ namespace DynamicStorageMaterials
             stages = new List<Transform>();
             warning = "";
             floor = float.PositiveInfinity;
-            GameObject skeleton = PrefabManager.Instance.GetPrefab("bone_stack");
-            Transform modelTransform = skeleton ? skeleton.transform.Find("New/new") : null;
+            GameObject boneStackPrefab = PrefabManager.Instance.GetPrefab("bone_stack");
+            Transform modelTransform = boneStackPrefab ? boneStackPrefab.transform.Find("New/new") : null;
             MeshFilter source = modelTransform ? modelTransform.GetComponent<MeshFilter>() : null;
             MeshRenderer prototype = modelTransform ? modelTransform.GetComponent<MeshRenderer>() : null;
             Mesh sharedMesh = source ? source.sharedMesh : null;
@@ -87,17 +87,17 @@ namespace DynamicStorageMaterials
                 // whole. Subtracting the start rebases them to 0..65.
                 mesh.triangles = triangles.Where(index => index >= start && index < start + 66).Select(index => index - start).ToArray();
                 mesh.RecalculateBounds();
-                Transform original = Node("DSM_BoneStage_" + (stage + 1).ToString("00"), container.transform).transform;
+                Transform boneStage = Node("DSM_BoneStage_" + (stage + 1).ToString("00"), container.transform).transform;
                 // This is added before the filter, so the created mesh has an owner.
-                original.gameObject.AddComponent<MaterialDisplayRollMesh>().Own(mesh);
-                original.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-                original.gameObject.AddComponent<MeshRenderer>().sharedMaterials = displayMaterials;
-                original.localPosition = bounds.center;
+                boneStage.gameObject.AddComponent<MaterialDisplayRollMesh>().Own(mesh);
+                boneStage.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+                boneStage.gameObject.AddComponent<MeshRenderer>().sharedMaterials = displayMaterials;
+                boneStage.localPosition = bounds.center;
                 AppearanceSnapshot snapshot = ModelTuning.From(state);
-                original.localRotation = ModelTuning.Rotation(snapshot, group, stage, snapshot.ModelReverseChance);
+                boneStage.localRotation = ModelTuning.Rotation(snapshot, group, stage, snapshot.ModelReverseChance);
                 // 32 is the stage count, the length of Order.
-                original.localScale = Vector3.one * ModelTuning.Size(group, stage, 32, snapshot.ModelScaleVariation);
-                stages.Add(original);
+                boneStage.localScale = Vector3.one * ModelTuning.Size(group, stage, Order.Length, snapshot.ModelScaleVariation);
+                stages.Add(boneStage);
             }
             // Fitting runs only for non-pile styles in automatic fit mode. It works on positions
             // that are still unscaled, because the container scaling comes after it.

@@ -34,23 +34,23 @@ internal sealed class MaterialNativeFinewoodPose
                 || !filter.GetComponent<MeshRenderer>()) continue;
             // Piece transform relative to the prefab root, so poses do not depend on where the
             // prefab sits.
-            Matrix4x4 roll = prefab.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
-            Vector3 scale = roll.lossyScale;
+            Matrix4x4 pieceToPrefab = prefab.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
+            Vector3 scale = pieceToPrefab.lossyScale;
             // Only uniform positive scale is accepted, since one float Scale has to describe every
             // axis.
             if (scale.x <= 0f || Mathf.Abs(scale.x - scale.y) > .001f
                 || Mathf.Abs(scale.x - scale.z) > .001f) return null;
             var template = MaterialFabricTemplate.Capture(filter.gameObject);
             if (template == null) return null;
-            var rotation = roll.rotation;
+            var rotation = pieceToPrefab.rotation;
             var local = template.MeasureGeometry(rotation);
-            var world = roll.MultiplyPoint3x4(Vector3.zero);
-            var rolled = new Bounds(world + local.center * scale.x, local.size * scale.x);
-            if (!seen) { measured = rolled; seen = true; } else measured.Encapsulate(rolled);
+            var origin = pieceToPrefab.MultiplyPoint3x4(Vector3.zero);
+            var pieceBounds = new Bounds(origin + local.center * scale.x, local.size * scale.x);
+            if (!seen) { measured = pieceBounds; seen = true; } else measured.Encapsulate(pieceBounds);
             poses.Add(new MaterialNativeFinewoodPose
             {
                 Template = template,
-                Centre = roll.MultiplyPoint3x4(template.Bounds.center),
+                Centre = pieceToPrefab.MultiplyPoint3x4(template.Bounds.center),
                 Rotation = rotation,
                 Scale = scale.x
             });

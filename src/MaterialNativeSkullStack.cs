@@ -81,7 +81,7 @@ namespace DynamicStorageMaterials
                 skull.localRotation = ModelTuning.Rotation(snapshot, "Charredskull", stage, snapshot.ModelReverseChance) * Rotations[stage];
                 // Skulls are scaled 1.4 times before the size variation, over 25 stages, the
                 // length of Positions.
-                skull.localScale = Vector3.one * 1.4f * ModelTuning.Size("Charredskull", stage, 25, snapshot.ModelScaleVariation);
+                skull.localScale = Vector3.one * 1.4f * ModelTuning.Size("Charredskull", stage, Positions.Length, snapshot.ModelScaleVariation);
                 skull.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh.sharedMesh;
                 skull.gameObject.AddComponent<MeshRenderer>().sharedMaterials = renderer.sharedMaterials;
                 stages.Add(skull);

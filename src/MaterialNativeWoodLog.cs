@@ -40,33 +40,33 @@ internal static class MaterialNativeWoodLog
             capture = new GameObject("DSM_NativeWoodLogCapture");
             capture.SetActive(false);
             capture.AddComponent<MeshFilter>().sharedMesh = ownedMesh;
-            var renderedMaterial = materialModel
+            var materialRenderer = materialModel
                 ? materialModel.GetComponentsInChildren<MeshRenderer>(true).FirstOrDefault(
                     r => r.GetComponent<MeshFilter>() && r.GetComponent<MeshFilter>().sharedMesh)
                 : renderer;
-            var materialsSource = (renderedMaterial ? renderedMaterial : renderer).sharedMaterials.ToArray();
+            var materialsSource = (materialRenderer ? materialRenderer : renderer).sharedMaterials.ToArray();
             // Only the Blackwood model gets the three-material split finish; every other model
             // reuses the renderer materials as they are.
             if (materialModel && materialModel.name == "Blackwood"
-                && renderedMaterial && ((Renderer)renderedMaterial).sharedMaterial
-                && ((Renderer)renderer).sharedMaterial)
+                && materialRenderer && materialRenderer.sharedMaterial
+                && renderer.sharedMaterial)
             {
-                var ashwoodCap = AshLog(ownedMesh);
+                var ashwoodLog = AshLog(ownedMesh);
                 // The split mesh replaces the extracted one, so the extracted mesh is destroyed
                 // here, otherwise it would never be released.
                 UnityEngine.Object.Destroy(ownedMesh);
-                ownedMesh = ashwoodCap;
+                ownedMesh = ashwoodLog;
                 capture.GetComponent<MeshFilter>().sharedMesh = ownedMesh;
                 ownedFinish = new Material[3];
-                ownedFinish[0] = new Material(((Renderer)renderer).sharedMaterial);
-                ownedFinish[1] = new Material(((Renderer)renderer).sharedMaterial);
+                ownedFinish[0] = new Material(renderer.sharedMaterial);
+                ownedFinish[1] = new Material(renderer.sharedMaterial);
                 // Falls back to a lit copy of the log material when neither unlit shader exists;
                 // the diagnostic below reports that case.
                 Shader unlit = Shader.Find("Particles/Standard Unlit2") ?? Shader.Find("Unlit/Texture");
                 ownedFinish[2] = unlit ? new Material(unlit)
-                    : new Material(((Renderer)renderer).sharedMaterial);
+                    : new Material(renderer.sharedMaterial);
                 var cap = ownedFinish[2];
-                cap.name = "DSM_AshwoodBrightDisk"; cap.mainTexture = ((Renderer)renderer).sharedMaterial.mainTexture;
+                cap.name = "DSM_AshwoodBrightDisk"; cap.mainTexture = renderer.sharedMaterial.mainTexture;
                 if (cap.HasProperty("_Color")) cap.SetColor("_Color", Color.white);
                 // Queue 2000 with depth writes on and a One/Zero blend makes the cap draw as
                 // opaque geometry even with a particle shader.
@@ -79,9 +79,9 @@ internal static class MaterialNativeWoodLog
                 if (!unlit) diagnostic = "Bright Ashwood cap shader unavailable; lighter lit end-grain retained.";
                 var side = ownedFinish[0]; var endGrain = ownedFinish[1];
                 side.name = "DSM_AshwoodBark"; endGrain.name = "DSM_AshwoodEndGrain";
-                side.mainTexture = ((Renderer)renderedMaterial).sharedMaterial.mainTexture;
-                if (side.HasProperty("_BumpMap") && ((Renderer)renderedMaterial).sharedMaterial.HasProperty("_BumpMap"))
-                    side.SetTexture("_BumpMap", ((Renderer)renderedMaterial).sharedMaterial.GetTexture("_BumpMap"));
+                side.mainTexture = materialRenderer.sharedMaterial.mainTexture;
+                if (side.HasProperty("_BumpMap") && materialRenderer.sharedMaterial.HasProperty("_BumpMap"))
+                    side.SetTexture("_BumpMap", materialRenderer.sharedMaterial.GetTexture("_BumpMap"));
                 if (side.HasProperty("_Color")) side.SetColor("_Color", Color.white);
                 // The end-grain side is tinted dark brown, while the cap keeps the untinted
                 // texture and stays brighter.
@@ -136,7 +136,7 @@ internal static class MaterialNativeWoodLog
         float diameter = Mathf.Max(bounds.size.x, bounds.size.y, bounds.size.z);
         var map = new Dictionary<int, int>();
         var pos = new List<Vector3>(); var nor = new List<Vector3>(); var tan = new List<Vector4>();
-        var col = new List<Color32>(); var caps = new List<Vector2>();
+        var col = new List<Color32>(); var uvs = new List<Vector2>();
         var bark = new List<int>(); var side = new List<int>(); var cap = new List<int>();
         var triangles = original.triangles;
         // Both cap patches are measured before the loop because each positive-cap vertex needs
@@ -180,7 +180,7 @@ internal static class MaterialNativeWoodLog
                     // Bark U is squeezed into 0.025 to 0.505; for example U = 0.381 maps to 0.025
                     // + 0.5 * 0.48 = 0.265.
                     if (!flatEnd) u.x = .025f + Mathf.Clamp01(u.x / .762f) * .48f;
-                    caps.Add(u);
+                    uvs.Add(u);
                 }
                 target.Add(mapped);
             }
@@ -194,7 +194,7 @@ internal static class MaterialNativeWoodLog
         {
             mesh.SetVertices(pos); if (nor.Count == pos.Count) mesh.SetNormals(nor);
             if (tan.Count == pos.Count) mesh.SetTangents(tan); if (col.Count == pos.Count) mesh.SetColors(col);
-            mesh.SetUVs(0, caps); mesh.subMeshCount = 3; mesh.SetTriangles(bark, 0);
+            mesh.SetUVs(0, uvs); mesh.subMeshCount = 3; mesh.SetTriangles(bark, 0);
             mesh.SetTriangles(side, 1); mesh.SetTriangles(cap, 2); mesh.RecalculateBounds();
             return mesh;
         }
@@ -240,7 +240,7 @@ internal static class MaterialNativeWoodLog
             // layout is not the expected one and capture stops.
             if (links.Count != 12) return null;
             // Keep the lowest log of the pile, preferring the one nearest z = 0.
-            cachedIndices = links.OrderBy(i => Distance(vertices, i)).First();
+            cachedIndices = links.OrderBy(i => LowestLogScore(vertices, i)).First();
             cachedSource = native;
         }
         var keep = cachedIndices;
@@ -282,7 +282,7 @@ internal static class MaterialNativeWoodLog
         catch { UnityEngine.Object.Destroy(mesh); throw; }
     }
 
-    private static float Distance(Vector3[] vertices, int[] indices)
+    private static float LowestLogScore(Vector3[] vertices, int[] indices)
     {
         var b = new Bounds(vertices[indices[0]], Vector3.zero);
         foreach (int i in indices) b.Encapsulate(vertices[i]);

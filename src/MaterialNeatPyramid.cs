@@ -58,7 +58,7 @@ internal static class MaterialNeatPyramid
             case 7: coordinate = new Vector3(-1f, 0f, 1f); break;
             default: coordinate = new Vector3(1f, 0f, -1f); break;
         }
-        // Layer steps are whole units; Build turns them into spacing by scaling with the lateral
+        // Layer steps are whole units; Build turns them into spacing by scaling with the spacing
         // vector.
         return coordinate + Vector3.up * Layer(i);
     }
@@ -77,7 +77,7 @@ internal static class MaterialNeatPyramid
         var flat = ModelTuning.Rotation(tuning, model.name, 0, 0f) * template.FlatRotation;
         Bounds flatBounds = template.MeasureGeometry(flat);
         // Slots are spaced slightly closer than the model's own extent.
-        var lateral = new Vector3(
+        var spacing = new Vector3(
             Mathf.Max(.03f, flatBounds.size.x * .78f),
             Mathf.Max(.025f, flatBounds.size.y * .65f),
             Mathf.Max(.03f, flatBounds.size.z * .78f));
@@ -86,7 +86,7 @@ internal static class MaterialNeatPyramid
         {
             var slot = Node("DSM_NeatPyramidSlot_" + (i + 1).ToString("00"), holder);
             slot.transform.localPosition = Vector3.Scale(
-                square ? SquareSlot(i) : rectangular ? RectangularSlot(i) : Slot(i), lateral);
+                square ? SquareSlot(i) : rectangular ? RectangularSlot(i) : Slot(i), spacing);
             var anchor = Node("DSM_NeatPyramidModelAnchor", slot.transform);
             // Slot 0 is measured without random reversal, while each slot's own rotation and size
             // depend on its index.

@@ -73,10 +73,10 @@ namespace DynamicStorageMaterials
                 // The stack step is measured with a tuning rotation that passes reverse chance 0
                 // for slot 0. That keeps the step the same for every slot, even when individual
                 // shells are reversed.
-                if (carapaceNeat) { Quaternion variation = ModelTuning.Rotation(tuning, model.name, 0, 0f) * rotation;
+                if (carapaceNeat) { Quaternion stepRotation = ModelTuning.Rotation(tuning, model.name, 0, 0f) * rotation;
                     // The step is 45% of the rotated height, never less than 0.025, so flat shells
                     // still separate. A height of 0.2 gives steps of 0.09.
-                    position = new Vector3(0f, i * Mathf.Max(0.025f, template.MeasureGeometry(variation).size.y * 0.45f), 0f); }
+                    position = new Vector3(0f, i * Mathf.Max(0.025f, template.MeasureGeometry(stepRotation).size.y * 0.45f), 0f); }
                 float scale = ModelTuning.Size(model.name, i, count, tuning.ModelScaleVariation);
                 // Bounds are measured after the tuned rotation, so the anchor offset below matches
                 // the pose actually shown.
@@ -105,8 +105,8 @@ namespace DynamicStorageMaterials
         internal static int Count(string layout, string style)
         {
             if (layout == "Stacked wolf fangs") return 24;
-            if (layout == "Inward strap rolls") return style == "Crate" ? 18 : style == "Barrel" ? 19 : 27;
-            if (layout == Straps) return 27;
+            if (layout == "Inward strap rolls") return style == "Crate" ? 18 : style == "Barrel" ? 19 : MaterialNeatPyramid.Count;
+            if (layout == Straps) return MaterialNeatPyramid.Count;
             if (style == "Barrel") return layout == Jute ? 12 : layout == Thread ? 19 : layout == Scales ? 12 : layout == Shells ? 7 : 3;
             return layout == Shells ? 9 : layout == Thread ? 16 : layout == Scales ? 18 : 12;
         }
@@ -146,12 +146,12 @@ namespace DynamicStorageMaterials
                 int n = Count(layout, style);
                 // For Thread, slot 0 is the hub and stays at the origin. Slots 1 to 6 form the
                 // inner ring of 6, and slots 7 to 18 form the outer ring of 12.
-                bool hub = layout == Thread && i == 0; bool row2 = layout == Thread && i >= 7; int ring = layout == Thread ? (row2 ? 12 : 6) : n;
-                float ang = (layout == Thread ? (row2 ? i - 7 : i - 1) : i) * 360f / ring, rd = ang * Mathf.Deg2Rad;
+                bool hub = layout == Thread && i == 0; bool outerRing = layout == Thread && i >= 7; int ring = layout == Thread ? (outerRing ? 12 : 6) : n;
+                float ang = (layout == Thread ? (outerRing ? i - 7 : i - 1) : i) * 360f / ring, rd = ang * Mathf.Deg2Rad;
                 // The Thread radius comes from the smallest dimension, so thin spools pack by
                 // their thickness.
-                float radius2 = layout == Jute ? Mathf.Max(s.x, s.y) * 0.85f : layout == Thread ? Mathf.Min(s.x, Mathf.Min(s.y, s.z)) * (row2 ? 2.45f : 1.3f) : layout == Shells ? s.x * 0.28f : s.y * 0.4f;
-                if (!hub) position = new Vector3(Mathf.Cos(rd) * radius2, 0f, -Mathf.Sin(rd) * radius2);
+                float ringRadius = layout == Jute ? Mathf.Max(s.x, s.y) * 0.85f : layout == Thread ? Mathf.Min(s.x, Mathf.Min(s.y, s.z)) * (outerRing ? 2.45f : 1.3f) : layout == Shells ? s.x * 0.28f : s.y * 0.4f;
+                if (!hub) position = new Vector3(Mathf.Cos(rd) * ringRadius, 0f, -Mathf.Sin(rd) * ringRadius);
                 if (layout == Shells) { rotation = Quaternion.Euler(68f, ang, 0f); return; }
                 Vector3 axis = layout == Straps ? Vector3.forward : LongAxis(bounds);
                 rotation = Quaternion.Euler(0f, hub ? 0f : ang, 0f) * Quaternion.Euler(0f, 0f, layout == Thread || layout == Jute ? 0 : 8) * Quaternion.FromToRotation(axis, Vector3.up); return;
@@ -290,7 +290,7 @@ namespace DynamicStorageMaterials
                 // RefreshPresetStatus.
                 defaultModel = definition.Group == "WolfFang" ? "Bonemaw Tooth" : "Stored item";
                 defaultMaterial = definition.Group == "WolfFang" ? "Wolf Fang" : "Model Default";
-                string section = MaterialItemNames.Section(definition.Group), group = "Pile tuning - " + definition.Group;
+                string section = MaterialItemNames.Section(definition.Group), oldSection = "Pile tuning - " + definition.Group;
                 MaterialSpecialPreviewSettings.Bind(config, definition.Group);
                 modelTuning = new ModelTuningSettings(config, section, validated, new AppearanceSnapshot
                 {
@@ -310,28 +310,28 @@ namespace DynamicStorageMaterials
                 if (definition.Group == "Leatherstraps") strapOuterRotation = config.Bind(section, "Outer column rotation", 180f,
                     description("Degrees around each coil body for ONLY the outward-tail column of the Inward strap rolls Pile." +
                     "180 keeps the accepted inward pose;0 restores its original direction. No effect on Crate or Barrel.", new AcceptableValueRange<float>(0, 360), 53));
-                preset = migration.Bind(group, "Pile preset", section, "Pile preset", "Default", description("Default restores the defined visual recipe below. Custom reports individual tuning. Neither changes Looks Full At or marks the item validated.",
+                preset = migration.Bind(oldSection, "Pile preset", section, "Pile preset", "Default", description("Default restores the defined visual recipe below. Custom reports individual tuning. Neither changes Looks Full At or marks the item validated.",
                     new AcceptableValueList<string>("Default", "Custom"), 100));
-                layout = migration.Bind(group, "Layout", section, "Layout", definition.Layout,
+                layout = migration.Bind(oldSection, "Layout", section, "Layout", definition.Layout,
                     description("Placement framework; changes spacing rather than the item model.", new AcceptableValueList<string>(MaterialPileDisplay.Layouts.Keys.ToArray()), 90));
-                layoutScale = migration.Bind(group, "Layout Scale", section, "Layout Scale", definition.LayoutScale,
+                layoutScale = migration.Bind(oldSection, "Layout Scale", section, "Layout Scale", definition.LayoutScale,
                     description("Pile footprint / horizontal spacing.", new AcceptableValueRange<float>(0.5f, 3f), 80));
-                layoutHeight = migration.Bind(group, "Layout Height", section, "Layout Height", definition.LayoutHeight,
+                layoutHeight = migration.Bind(oldSection, "Layout Height", section, "Layout Height", definition.LayoutHeight,
                     description("Vertical spacing between models; does not stretch them.", new AcceptableValueRange<float>(0.1f, 8f), 70));
                 string[] modelOptions = new[] { "Stored item" }.Concat(AppearanceSettings.ModelSources.Keys)
                     .Concat(MaterialCatalogIds.All.Where(id => MaterialDisplayScope.Selectable(MaterialAdmissionPolicy.Group(id))).Select(MaterialItemNames.Fallback)).Distinct(StringComparer.Ordinal).ToArray();
-                model = migration.Bind(group, "Model", section, "Model", defaultModel,
+                model = migration.Bind(oldSection, "Model", section, "Model", defaultModel,
                     description("Stored item uses this group's actual item model. Mixed groups use their supported member models; the visual mix does not represent individual item quantities. Other models affect visuals only and require a live item prefab.",
                         new AcceptableValueList<string>(modelOptions), 60), MaterialItemNames.Fallback);
-                modelScale = migration.Bind(group, "Model Scale", section, "Model Scale", definition.ModelScale,
+                modelScale = migration.Bind(oldSection, "Model Scale", section, "Model Scale", definition.ModelScale,
                     description("Scales models within this recipe. 1.00 retains the recipe base size; Layout Scale controls spacing.", new AcceptableValueRange<float>(0.25f, 3f), 50));
-                material = migration.Bind(group, "Material", section, "Material", defaultMaterial,
+                material = migration.Bind(oldSection, "Material", section, "Material", defaultMaterial,
                     description("Model Default preserves the selected item's own material.", new AcceptableValueList<string>(new[] { "Model Default" }.Concat(AppearanceSettings.MaterialSources.Keys).ToArray()), 40));
-                finish = migration.Bind(group, "Finish", section, "Finish", "As Material",
+                finish = migration.Bind(oldSection, "Finish", section, "Finish", "As Material",
                     description("Material finish for the repeated pile models.", new AcceptableValueList<string>("As Material", "Matte", "Satin", "Glossy", "Metallic", "Polished Metal", "Debug Emissive"), 30));
-                offset = migration.Bind(group, "Visual Vertical Offset", section, "Visual Vertical Offset", definition.Offset,
+                offset = migration.Bind(oldSection, "Visual Vertical Offset", section, "Visual Vertical Offset", definition.Offset,
                     description("Moves pile visuals up/down without moving the storage anchor. Configurable storage collision follows visible meshes.", new AcceptableValueRange<float>(-0.5f, 0.5f), 20));
-                fullness = migration.Bind(group, "Looks Full At", section, "Looks Full At", "Match Storage Capacity",
+                fullness = migration.Bind(oldSection, "Looks Full At", section, "Looks Full At", "Match Storage Capacity",
                     description("Visual growth threshold only; does not change actual slot capacity. Preset selection preserves this value.",
                         new AcceptableValueList<string>("Match Storage Capacity","10 slots","20 slots","40 slots","60 slots","Always Full"), 10));
                 // The preset is evaluated before handlers are attached, so this first write

@@ -81,7 +81,7 @@ namespace DynamicStorageMaterials
             stages = new List<Transform>();
             warning = "";
             // Starting at positive infinity lets each Min take the first real floor. If no floor
-            // is found, line 201 turns it back into 0.
+            // is found, the end of Build turns it back into 0.
             baselineFloor = float.PositiveInfinity;
             // Coins produce no stages but still count as a success, with a floor of 0.
             if (group == "Coins")
@@ -151,14 +151,14 @@ namespace DynamicStorageMaterials
                     owner.CopyRenderOnly(source.transform, virtualRoot.transform, true, holder.layer);
                     source = virtualRoot;
                 }
-                List<Transform> rowStages; string rowWarning;
+                List<Transform> sourceStages; string sourceWarning;
                 bool built;
-                if (ownLayout) built = MaterialResourceLayouts.Build(source, holder.transform, ModelTuning.From(state), shapeName, state.Style, out rowStages, out rowWarning, Array.IndexOf(sources, sourceName), sources.Length);
-                else if (packed) built = MaterialPackedLayouts.Build(source, holder.transform, ModelTuning.From(state), shapeName, state.Style, out rowStages, out rowWarning);
-                else if (chainBundles) built = MaterialChainBundles.Build(source, holder.transform, ModelTuning.From(state), state.Style, out rowStages, out rowWarning);
-                else if (settled) built = MaterialSettledDiamondPile.Build(source, holder.transform, ModelTuning.From(state), out rowStages, out rowWarning);
-                else if (neat) built = MaterialNeatPyramid.Build(source, holder.transform, ModelTuning.From(state), out rowStages, out rowWarning, shapeName == "Neat pyramid 2 x 3", shapeName == "Neat pyramid 2 x 2");
-                else if (fabric) built = MaterialFabricStack.Build(source, holder.transform, owner, ModelTuning.From(state), out rowStages, out rowWarning);
+                if (ownLayout) built = MaterialResourceLayouts.Build(source, holder.transform, ModelTuning.From(state), shapeName, state.Style, out sourceStages, out sourceWarning, Array.IndexOf(sources, sourceName), sources.Length);
+                else if (packed) built = MaterialPackedLayouts.Build(source, holder.transform, ModelTuning.From(state), shapeName, state.Style, out sourceStages, out sourceWarning);
+                else if (chainBundles) built = MaterialChainBundles.Build(source, holder.transform, ModelTuning.From(state), state.Style, out sourceStages, out sourceWarning);
+                else if (settled) built = MaterialSettledDiamondPile.Build(source, holder.transform, ModelTuning.From(state), out sourceStages, out sourceWarning);
+                else if (neat) built = MaterialNeatPyramid.Build(source, holder.transform, ModelTuning.From(state), out sourceStages, out sourceWarning, shapeName == "Neat pyramid 2 x 3", shapeName == "Neat pyramid 2 x 2");
+                else if (fabric) built = MaterialFabricStack.Build(source, holder.transform, owner, ModelTuning.From(state), out sourceStages, out sourceWarning);
                 else if (shapeName == "Pyramid")
                 {
                     GameObject pyramidTemplate = new GameObject("DSM_PyramidTemplate");
@@ -169,13 +169,13 @@ namespace DynamicStorageMaterials
                     // The pyramid path resets the holder scale set earlier, using the legacy
                     // piece's scale when there is one.
                     holder.transform.localScale = pyramidLegacy ? pyramidLegacy.transform.localScale : Vector3.one;
-                    built = ForgePileStageDefinitions.TryBuildModelStagesFromTemplates(source, pyramidTemplate.transform, pyramidTemplates, holder.transform, null, holder.layer, "DSM_fill_", 16, out rowStages, out rowWarning);
+                    built = ForgePileStageDefinitions.TryBuildModelStagesFromTemplates(source, pyramidTemplate.transform, pyramidTemplates, holder.transform, null, holder.layer, "DSM_fill_", 16, out sourceStages, out sourceWarning);
                     // The template is deactivated before its deferred destroy so it is not drawn
                     // for the rest of the frame.
                     pyramidTemplate.SetActive(false); UnityEngine.Object.Destroy(pyramidTemplate);
                 }
-                else if (ForgePileStageDefinitions.HasAuthoredRendererOrder(pieceName)) built = ForgePileStageDefinitions.TryBuildAuthoredModelStages(source, pieceName, holder.transform, null, holder.layer, "DSM_fill_", out rowStages, out rowWarning);
-                else if (ForgePileStageDefinitions.IsGrausten(pieceName)) built = ForgePileStageDefinitions.TryBuildGraustenModelStages(source, holder.transform, null, holder.layer, "DSM_fill_", out rowStages, out rowWarning);
+                else if (ForgePileStageDefinitions.HasAuthoredRendererOrder(pieceName)) built = ForgePileStageDefinitions.TryBuildAuthoredModelStages(source, pieceName, holder.transform, null, holder.layer, "DSM_fill_", out sourceStages, out sourceWarning);
+                else if (ForgePileStageDefinitions.IsGrausten(pieceName)) built = ForgePileStageDefinitions.TryBuildGraustenModelStages(source, holder.transform, null, holder.layer, "DSM_fill_", out sourceStages, out sourceWarning);
                 else
                 {
                     ForgeVisualStack stack = template.GetComponent<ForgeVisualStack>();
@@ -183,14 +183,14 @@ namespace DynamicStorageMaterials
                     IList<Transform> templates;
                     if (stacked) templates = stack.stackMeshes;
                     else templates = DynamicStorageMaterialsPlugin.GetNativePileCandidates(prefab).Select(r => r.transform).ToList();
-                    built = ForgePileStageDefinitions.TryBuildModelStagesFromTemplates(source, stacked ? template.transform : prefab.transform, templates, holder.transform, null, holder.layer, "DSM_fill_", 0, out rowStages, out rowWarning);
+                    built = ForgePileStageDefinitions.TryBuildModelStagesFromTemplates(source, stacked ? template.transform : prefab.transform, templates, holder.transform, null, holder.layer, "DSM_fill_", 0, out sourceStages, out sourceWarning);
                 }
                 if (virtualRoot) UnityEngine.Object.Destroy(virtualRoot);
                 // On any failure the partly built holder is hidden and destroyed, so no half-built
                 // pile remains.
-                if (!built) { warning = rowWarning; holder.SetActive(false); UnityEngine.Object.Destroy(holder); return false; }
-                if (!ownLayout) MaterialPyramidBarrel.Trim(rowStages, shapeName, state.Style);
-                byType.Add(rowStages);
+                if (!built) { warning = sourceWarning; holder.SetActive(false); UnityEngine.Object.Destroy(holder); return false; }
+                if (!ownLayout) MaterialPyramidBarrel.Trim(sourceStages, shapeName, state.Style);
+                byType.Add(sourceStages);
             }
             // Every material type contributes the same number of stages, the smallest count among
             // them. Min would throw on an empty list, but the earlier check guarantees at least
@@ -233,15 +233,15 @@ namespace DynamicStorageMaterials
                 else if (MaterialGrounding.TryFloor(stage, parent, out float itemFloor)) baselineFloor = Mathf.Min(baselineFloor, itemFloor);
                 if (MaterialTrialCatalog.IsCustom(group))
                 {
-                    // The value (s * 37) % 101 lies in 0 to 100, so idVariation spans -1 to 1 and
+                    // The value (s * 37) % 101 lies in 0 to 100, so stageVariation spans -1 to 1 and
                     // stays the same for a given stage index on every rebuild. For s = 1 it is 37
                     // / 50 - 1 = -0.26.
-                    float idVariation = ((((s * 37) % 101) / 50f) - 1f);
-                    stage.localRotation *= Quaternion.Euler(state.CustomRotationX, state.CustomRotationY + (idVariation * state.RotationVariation), state.CustomRotationZ);
+                    float stageVariation = ((((s * 37) % 101) / 50f) - 1f);
+                    stage.localRotation *= Quaternion.Euler(state.CustomRotationX, state.CustomRotationY + (stageVariation * state.RotationVariation), state.CustomRotationZ);
                     // The scale variation is a fraction of the size, so a variation of 0.2 with
-                    // idVariation -0.26 scales the stage by 0.948.
-                    stage.localScale = Vector3.Scale(stage.localScale, new Vector3(state.Length, state.Thickness, state.Width)) * state.CustomScale * (1 + idVariation * state.ScaleVariation);
-                    stage.localPosition += new Vector3(state.AnchorX, state.AnchorY + state.CustomHeight + idVariation * state.HeightVariation, state.AnchorZ);
+                    // stageVariation -0.26 scales the stage by 0.948.
+                    stage.localScale = Vector3.Scale(stage.localScale, new Vector3(state.Length, state.Thickness, state.Width)) * state.CustomScale * (1 + stageVariation * state.ScaleVariation);
+                    stage.localPosition += new Vector3(state.AnchorX, state.AnchorY + state.CustomHeight + stageVariation * state.HeightVariation, state.AnchorZ);
                 }
                 MaterialItemEffects.Attach(sources[MaterialComponentsDisplay.Member(s, representativeCount, sources.Length)], stage, s == 0, true);
             }

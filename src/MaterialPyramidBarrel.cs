@@ -8,10 +8,10 @@ internal static class MaterialPyramidBarrel {
         // Indices run from high to low so each removal leaves the lower indices still to be
         // removed unshifted.
         foreach (int index in new[] { 15, 12, 3, 0 }) {
-            var missing = stages[index]; stages.RemoveAt(index);
+            var removed = stages[index]; stages.RemoveAt(index);
             // Deactivated first so the stage is hidden in the same frame, since Destroy is
             // deferred.
-            if (missing) { missing.gameObject.SetActive(false); Object.Destroy(missing.gameObject); }
+            if (removed) { removed.gameObject.SetActive(false); Object.Destroy(removed.gameObject); }
         }
     }
 }

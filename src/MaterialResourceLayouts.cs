@@ -70,7 +70,7 @@ internal static class MaterialResourceLayouts
         var bounds = template.Measure(rotation);
         // The floor of 0.001 keeps the scale division finite for a degenerate template with
         // zero-size bounds.
-        var source3 = Mathf.Max(0.001f, bounds.size.x, bounds.size.y, bounds.size.z);
+        var longestSide = Mathf.Max(0.001f, bounds.size.x, bounds.size.y, bounds.size.z);
         var length = branch ? MaterialResourceLayoutMath.BranchLength(style)
             : boneLayout ? style == "Pile" ? 0.43f : 0.32f
             : layout == "Coin layers" ? 0.18f
@@ -82,11 +82,11 @@ internal static class MaterialResourceLayouts
         if (!logLayout && !branch && style == "Barrel") length *= 0.78f;
         // Turns the largest measured dimension into the target length. A 1.5 template with a 0.30
         // target gives a scale of 0.2.
-        var scale = logLayout ? MaterialLogLayoutMath.Unit(style, source3) : length / source3;
-        var widthScale = bounds.size.x * scale;
-        var heightScale = bounds.size.y * scale;
-        var depthScale = bounds.size.z * scale;
-        var overlap = logLayout ? MaterialLogLayoutMath.Across(model.name, tuning.WoodBottomLogs, DynamicStorageMaterialsPlugin.CurrentMaximumWoodLogs) : 0;
+        var scale = logLayout ? MaterialLogLayoutMath.Unit(style, longestSide) : length / longestSide;
+        var scaledWidth = bounds.size.x * scale;
+        var scaledHeight = bounds.size.y * scale;
+        var scaledDepth = bounds.size.z * scale;
+        var logsAcross = logLayout ? MaterialLogLayoutMath.Across(model.name, tuning.WoodBottomLogs, DynamicStorageMaterialsPlugin.CurrentMaximumWoodLogs) : 0;
         var nativeFinewood = logLayout && style == "Pile" && model.name == "FineWood"
             ? MaterialNativeFinewoodPose.Capture(model)
             : null;
@@ -100,9 +100,9 @@ internal static class MaterialResourceLayouts
                     model.name,
                     logStyle,
                     index,
-                    widthScale,
-                    heightScale,
-                    depthScale,
+                    scaledWidth,
+                    scaledHeight,
+                    scaledDepth,
                     tuning.WoodBottomLogs,
                     tuning.WoodRows,
                     DynamicStorageMaterialsPlugin.CurrentMaximumWoodLogs)
@@ -131,18 +131,18 @@ internal static class MaterialResourceLayouts
             // are pushed along their yawed length by the stagger so ends don't line up.
             if (logLayout && logStyle == "Pile")
             {
-                var upright = MaterialLogLayoutMath.Twist(model.name, index, tuning.WoodTwist);
+                var rollAngle = MaterialLogLayoutMath.Twist(model.name, index, tuning.WoodTwist);
                 if (model.name == "FineWood")
-                    upright += MaterialLogLayoutMath.FinewoodRoll(index) + faceFlip;
+                    rollAngle += MaterialLogLayoutMath.FinewoodRoll(index) + faceFlip;
                 itemRotation = ModelTuning.Rotation(tuning, model.name, index, reverseChance)
                     * Quaternion.Euler(0f, slot.Yaw, 0f)
-                    * Quaternion.AngleAxis(upright, Vector3.forward)
+                    * Quaternion.AngleAxis(rollAngle, Vector3.forward)
                     * rotation;
                 var travel = Quaternion.Euler(0f, slot.Yaw, 0f)
                     * new Vector3(
                         0f,
                         0f,
-                        MaterialLogLayoutMath.Stagger(model.name, index, tuning.WoodStagger, depthScale));
+                        MaterialLogLayoutMath.Stagger(model.name, index, tuning.WoodStagger, scaledDepth));
                 slot = new ResourceSlot(
                     slot.X + travel.x,
                     slot.Y,
@@ -160,15 +160,15 @@ internal static class MaterialResourceLayouts
                         MaterialLogLayoutMath.ContainerAngle(model.name, style, index, 2))
                     * rotation;
                 slot = new ResourceSlot(
-                    slot.X + MaterialLogLayoutMath.ContainerShift(model.name, style, index, 0, widthScale),
+                    slot.X + MaterialLogLayoutMath.ContainerShift(model.name, style, index, 0, scaledWidth),
                     slot.Y,
-                    slot.Z + MaterialLogLayoutMath.ContainerShift(model.name, style, index, 1, depthScale),
+                    slot.Z + MaterialLogLayoutMath.ContainerShift(model.name, style, index, 1, scaledDepth),
                     slot.Yaw);
             }
             if (logLayout && MaterialLogLayoutMath.NaturalHeight(model.name, style))
                 slot = new ResourceSlot(
                     slot.X,
-                    slot.Y - MaterialLogLayoutMath.ContainerSink(model.name, style, index, heightScale),
+                    slot.Y - MaterialLogLayoutMath.ContainerSink(model.name, style, index, scaledHeight),
                     slot.Z,
                     slot.Yaw);
             // Logs, branches and seeds are measured on real geometry so the lowest vertex rests on
@@ -180,20 +180,20 @@ internal static class MaterialResourceLayouts
             // The lift is in template units, so it is multiplied by the same variation scale as
             // the model.
             stage.transform.localPosition = new Vector3(slot.X, slot.Y + liftFromCentre * variation, slot.Z);
-            var model3 = Node("DSM_ResourceModel", stage.transform);
-            model3.transform.localRotation = itemRotation;
-            model3.transform.localScale = Vector3.one * variation;
+            var modelNode = Node("DSM_ResourceModel", stage.transform);
+            modelNode.transform.localRotation = itemRotation;
+            modelNode.transform.localScale = Vector3.one * variation;
             // Offsets the model so the template's bounds centre sits on the stage origin after
             // rotation and scaling.
-            model3.transform.localPosition = -(itemRotation * (template.Bounds.center * variation));
+            modelNode.transform.localPosition = -(itemRotation * (template.Bounds.center * variation));
             // The native FineWood pile ignores the computed slot and places each log from a
             // captured pose. Position, rotation and scale are all overwritten.
             if (nativeFinewood != null)
             {
-                // Groups hold overlap logs each, in sets of four sides. With overlap 8 and index
-                // 13: group 1, across 1, side 1. overlap must be non-zero here.
-                var group = index / overlap;
-                var across = index % overlap / 4;
+                // Groups hold logsAcross logs each, in sets of four sides. With logsAcross 8 and index
+                // 13: group 1, across 1, side 1. logsAcross must be non-zero here.
+                var group = index / logsAcross;
+                var across = index % logsAcross / 4;
                 var side = index % 4;
                 var pose = nativeFinewood[MaterialLogLayoutMath.NativePoseIndex(group, side)];
                 var nativeScale = pose.Scale
@@ -211,7 +211,7 @@ internal static class MaterialResourceLayouts
                     model.name, index, tuning.WoodStagger, nativeLength));
                 var sectionAlong = MaterialLogLayoutMath.SectionOffset(
                     across,
-                    MaterialLogLayoutMath.Sections(model.name, overlap),
+                    MaterialLogLayoutMath.Sections(model.name, logsAcross),
                     pose.SectionWidth);
                 // Each extra pair of rows in a group raises the stage by one captured two-row
                 // rise.
@@ -221,19 +221,19 @@ internal static class MaterialResourceLayouts
                     pose.RowMinX,
                     pose.RowMaxX,
                     pose.SectionWidth,
-                    MaterialLogLayoutMath.Sections(model.name, overlap))
+                    MaterialLogLayoutMath.Sections(model.name, logsAcross))
                     + sectionAlong;
                 stage.transform.localPosition = new Vector3(
                     centre,
                     pose.Centre.y + rowStep,
                     pose.Centre.z)
                     + travel;
-                model3.transform.localRotation = nativeRotation;
-                model3.transform.localScale = Vector3.one * nativeScale;
-                model3.transform.localPosition = -(nativeRotation * (pose.Template.Bounds.center * nativeScale));
-                pose.Template.Build(model3.transform);
+                modelNode.transform.localRotation = nativeRotation;
+                modelNode.transform.localScale = Vector3.one * nativeScale;
+                modelNode.transform.localPosition = -(nativeRotation * (pose.Template.Bounds.center * nativeScale));
+                pose.Template.Build(modelNode.transform);
             }
-            else template.Build(model3.transform);
+            else template.Build(modelNode.transform);
             stages.Add(stage.transform);
         }
         return true;

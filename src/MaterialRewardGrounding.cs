@@ -10,18 +10,18 @@ internal static class MaterialRewardGrounding
 {
     internal static bool TryFloor(string id, Transform stage, Transform space, out float floor)
     {
-        var ownedMesh = false;
+        var hasUnreadableMesh = false;
         foreach (var filter in stage.GetComponentsInChildren<MeshFilter>(true))
         {
             // Mesh data that isn't CPU-readable can't be scanned for vertices, so these stages
             // need the baked points.
             if (filter.sharedMesh && !filter.sharedMesh.isReadable)
             {
-                ownedMesh = true;
+                hasUnreadableMesh = true;
                 break;
             }
         }
-        if (ownedMesh)
+        if (hasUnreadableMesh)
         {
             var model = stage.Find("DSM_BossModel");
             if (model)

@@ -112,9 +112,9 @@ internal static class MaterialRewardPileLayout
     /// </summary>
     internal static bool TryFloor(
         string id,
-        float xx,
-        float xy,
-        float xz,
+        float yx,
+        float yy,
+        float yz,
         float offset,
         out float floor)
     {
@@ -124,7 +124,7 @@ internal static class MaterialRewardPileLayout
         {
             floor = System.Math.Min(
                 floor,
-                xx * points[index] + xy * points[index + 1] + xz * points[index + 2] + offset);
+                yx * points[index] + yy * points[index + 1] + yz * points[index + 2] + offset);
         }
         // An empty table leaves the floor at infinity, so the call fails. A NaN input also fails.
         return !float.IsInfinity(floor) && !float.IsNaN(floor);

@@ -137,8 +137,7 @@ internal sealed class MaterialStrawOptions
                 : new Color(.86f, .73f, .51f, 1f);
         // Brightness is clamped to 0.3 to 1.5 before the shade for each container is applied;
         // alpha is set again after the multiply, which also scaled it.
-        var value = Mathf.Clamp(Brightness, .3f, 1.5f) * shade;
-        colour *= value;
+        colour *= Mathf.Clamp(Brightness, .3f, 1.5f) * shade;
         colour.a = 1f;
         return colour;
     }

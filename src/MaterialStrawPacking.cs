@@ -42,13 +42,13 @@ internal sealed class MaterialStrawPattern
                     var px = (int)System.Math.Round(x + cos * u - sin * side);
                     // Coordinates wrap on both axes so stems crossing an edge continue on the
                     // other side and the texture tiles without seams.
-                    var py = Wrap((int)System.Math.Round(y + sin * u + cos * side)) * Size + Wrap(px);
+                    var pixel = Wrap((int)System.Math.Round(y + sin * u + cos * side)) * Size + Wrap(px);
                     var value = shade * (.62f + .38f * across);
                     var color = new Color(value, value * .84f, value * .53f, 1f);
                     // The pixel below is darkened first so overlapping stems read as layered;
                     // later stems overwrite height outright.
-                    Albedo[py] = Color.Lerp(Albedo[py] * .65f, color, across); Albedo[py].a = 1f;
-                    Height[py] = .15f + .7f * across;
+                    Albedo[pixel] = Color.Lerp(Albedo[pixel] * .65f, color, across); Albedo[pixel].a = 1f;
+                    Height[pixel] = .15f + .7f * across;
                 }
             }
         }

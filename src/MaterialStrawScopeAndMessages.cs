@@ -32,8 +32,8 @@ internal static class MaterialDeepStrawPacking
         Func<float,float,float> height = (x, z) => {
             // Pattern coordinates wrap, so UVs outside 0..1 or negative ones tile instead of
             // indexing out of range.
-            Vector2 value = options.TextureUV(x,z,scale); int px = Wrap(Mathf.FloorToInt(value.x * 256)), py = Wrap(Mathf.FloorToInt(value.y * 256));
-            return options.Height(x,z,circle) + (0.008f + Mathf.Clamp(options.Relief,0,0.04f) * 0.5f) * pattern.Height[py * 256 + px];
+            Vector2 value = options.TextureUV(x,z,scale); int px = Wrap(Mathf.FloorToInt(value.x * MaterialStrawPattern.Size)), py = Wrap(Mathf.FloorToInt(value.y * MaterialStrawPattern.Size));
+            return options.Height(x,z,circle) + (0.008f + Mathf.Clamp(options.Relief,0,0.04f) * 0.5f) * pattern.Height[py * MaterialStrawPattern.Size + px];
         };
         Action<float,float> add = (x,z) => { vertices.Add(new Vector3(x, height(x,z), z)); uv.Add(options.TextureUV(x,z,scale)); colors.Add(Color.white); };
         // A barrel gets a disc of one centre vertex and 48 rings of 128 vertices; other styles get
@@ -92,11 +92,11 @@ internal static class MaterialDeepStrawPacking
             if (!inside) continue;
             placed++;
             float visible_bend = 0.008f + Mathf.Clamp(options.Relief,0,0.04f) * (0.65f + unit()*0.65f);
-            float bristle = 0.0025f + unit()*0.0045f; int image = 0;
+            float bristle = 0.0025f + unit()*0.0045f; int texel = 0;
             // Up to 20 tries to pick a bright pattern texel for the straw's colour; after that the
             // last pick is kept.
-            for (int attempt_tuft=0;attempt_tuft<20;attempt_tuft++) { image=random.Next(pattern.Height.Length); if (pattern.Height[image] > 0.55f) break; }
-            Vector2 tuft_uv = new((image%256+.5f)/256,(image/256+.5f)/256);
+            for (int attempt_tuft=0;attempt_tuft<20;attempt_tuft++) { texel=random.Next(pattern.Height.Length); if (pattern.Height[texel] > 0.55f) break; }
+            Vector2 tuft_uv = new((texel%MaterialStrawPattern.Size+.5f)/MaterialStrawPattern.Size,(texel/MaterialStrawPattern.Size+.5f)/MaterialStrawPattern.Size);
             Color tint = Color.white * (0.75f + unit()*0.25f); tint.a=1;
             int first = vertices.Count;
             // Each straw has three cross sections (ends and middle) of three vertices: left, right
@@ -129,7 +129,7 @@ internal static class MaterialDeepStrawPacking
     /// <summary>
     /// Positive modulo: -1 becomes 255.
     /// </summary>
-    private static int Wrap(int value)=>((value%256)+256)%256;
+    private static int Wrap(int value)=>((value%MaterialStrawPattern.Size)+MaterialStrawPattern.Size)%MaterialStrawPattern.Size;
 }
 internal sealed class MaterialDisplayRollMesh : MonoBehaviour
 {
@@ -168,12 +168,12 @@ internal sealed class MaterialDisplayRollMesh : MonoBehaviour
             // Each vertex uses the slice nearest along z for its centre and radius.
             int best=0; for(int section=1;section<centres.Count;section++) if(Mathf.Abs(centres[section].z-vertices[vertex].z)<Mathf.Abs(centres[best].z-vertices[vertex].z)) best=section;
             float x=(vertices[vertex].x-centres[best].x)/Mathf.Max(.001f,extents[best].x), y=(vertices[vertex].y-centres[best].y)/Mathf.Max(.001f,extents[best].y);
-            float direction=Mathf.Sqrt(x*x+y*y); bool bend=vertices[vertex].z>=bounds.min.z+.06f*bounds.size.z&&vertices[vertex].z<=bounds.max.z-.06f*bounds.size.z;
+            float radialDistance=Mathf.Sqrt(x*x+y*y); bool betweenCaps=vertices[vertex].z>=bounds.min.z+.06f*bounds.size.z&&vertices[vertex].z<=bounds.max.z-.06f*bounds.size.z;
             // Middle vertices are pushed onto a round tube of one radius; end vertices are
             // flattened onto the end planes to form the caps.
-            float cross=bend?radius:radius*Mathf.Min(1,direction); float z=bend?vertices[vertex].z-bounds.center.z:vertices[vertex].z<bounds.center.z?-bounds.extents.z:bounds.extents.z;
+            float cross=betweenCaps?radius:radius*Mathf.Min(1,radialDistance); float z=betweenCaps?vertices[vertex].z-bounds.center.z:vertices[vertex].z<bounds.center.z?-bounds.extents.z:bounds.extents.z;
             // Vertices on the axis stay at x=y=0 to avoid dividing by zero.
-            vertices[vertex]=new Vector3(direction>.0001f?x/direction*cross:0,direction>.0001f?y/direction*cross:0,z);
+            vertices[vertex]=new Vector3(radialDistance>.0001f?x/radialDistance*cross:0,radialDistance>.0001f?y/radialDistance*cross:0,z);
         }
         mesh.vertices=vertices;mesh.RecalculateBounds();mesh.RecalculateNormals();mesh.RecalculateTangents();return mesh;
     }
@@ -228,8 +228,8 @@ internal static class MaterialDropMessages
     internal static string Format(string style,string material,bool observed,bool blocked,
         bool recovery,bool lockMismatch)
     {
-        string child=style=="Pile"?"pile":style=="Barrel"?"barrel":style=="Crate"?"crate":"storage";
-        string opening="This "+child;
+        string noun=style=="Pile"?"pile":style=="Barrel"?"barrel":style=="Crate"?"crate":"storage";
+        string opening="This "+noun;
         // Checks run in priority order: blocked saved data, then loading, then lock mismatch, then
         // recovery.
         if(blocked)return opening+" has protected saved items. Restore missing item support before adding items. Nothing was moved.";

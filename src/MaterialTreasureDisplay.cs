@@ -23,8 +23,7 @@ namespace DynamicStorageMaterials
             // children included; an item with any MeshRenderer is captured as is.
             if (item.GetComponentsInChildren<MeshRenderer>(true).Length == 0)
             {
-                SkinnedMeshRenderer[] skins = item.GetComponentsInChildren<SkinnedMeshRenderer>(true);
-                if (skins.Length > 0)
+                if (item.GetComponentsInChildren<SkinnedMeshRenderer>(true).Length > 0)
                 {
                     copy = new GameObject(item.name);
                     copy.SetActive(false);

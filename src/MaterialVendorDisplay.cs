@@ -15,28 +15,28 @@ namespace DynamicStorageMaterials
             warning = "";
             floor = float.PositiveInfinity;
             Transform source = MaterialTreasureDisplay.Node("DSM_VendorContents", parent);
-            string[] safe = MaterialExpansionCatalog.VendorItems;
-            for (int i = 0; i < safe.Length; i++)
+            string[] vendorItems = MaterialExpansionCatalog.VendorItems;
+            for (int i = 0; i < vendorItems.Length; i++)
             {
-                if (!MaterialDisplayScope.VendorVisible(safe[i])) continue;
+                if (!MaterialDisplayScope.VendorVisible(vendorItems[i])) continue;
                 MaterialFabricTemplate template = MaterialTreasureDisplay.Capture(
-                    MaterialTrialCatalog.Validated.Contains(safe[i]) && ObjectDB.instance
-                        ? ObjectDB.instance.GetItemPrefab(safe[i]) : null, owner, source);
+                    MaterialTrialCatalog.Validated.Contains(vendorItems[i]) && ObjectDB.instance
+                        ? ObjectDB.instance.GetItemPrefab(vendorItems[i]) : null, owner, source);
                 // A missing model only sets a warning and skips that item, so one unavailable
                 // prefab does not stop the rest.
                 if (template == null) { warning = "Some vendor models unavailable; stored items remain accessible."; continue; }
-                Transform origin = MaterialTreasureDisplay.Node("DSM_Vendor_" + safe[i], source);
+                Transform origin = MaterialTreasureDisplay.Node("DSM_Vendor_" + vendorItems[i], source);
                 AppearanceSnapshot tuning = ModelTuning.From(state);
                 // The index into the whole vendor list is used, not the count of shown items, so
                 // hiding one item does not change the others' rotation or size.
-                Quaternion orientation = ModelTuning.Rotation(tuning, safe[i], i, tuning.ModelReverseChance);
+                Quaternion orientation = ModelTuning.Rotation(tuning, vendorItems[i], i, tuning.ModelReverseChance);
                 Bounds original = template.Measure(orientation);
                 float dimension = Mathf.Max(new[] { 0.001f, original.size.x, original.size.y, original.size.z });
                 // Scales each model so its largest rotated dimension is 0.21 units before
                 // variation; for example, a 0.7 extent gives 0.3. The 0.001 floor prevents
                 // dividing by zero for empty bounds.
-                float scale = 0.21f / dimension * ModelTuning.Size(safe[i], i, safe.Length, tuning.ModelScaleVariation);
-                MaterialCuratedPose pose = MaterialCuratedPileLayout.Get("Vendor Items", safe[i], 0);
+                float scale = 0.21f / dimension * ModelTuning.Size(vendorItems[i], i, vendorItems.Length, tuning.ModelScaleVariation);
+                MaterialCuratedPose pose = MaterialCuratedPileLayout.Get("Vendor Items", vendorItems[i], 0);
                 orientation *= new Quaternion(pose.QX, pose.QY, pose.QZ, pose.QW);
                 origin.localPosition = new Vector3(pose.X, pose.Y, pose.Z);
                 Transform model = MaterialTreasureDisplay.Node("DSM_VendorModel", origin);

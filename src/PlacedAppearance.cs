@@ -1123,7 +1123,7 @@ namespace DynamicStorageMaterials
             Transform additional = null;
             // A generic model is the piece's own default model. Only then can a matching native
             // shape reuse the native stages.
-            bool generic = barStack || string.Equals(choice.Model, DefaultModelName, StringComparison.Ordinal);
+            bool usesDefaultModel = barStack || string.Equals(choice.Model, DefaultModelName, StringComparison.Ordinal);
             visualShapeStatus = "Default (" + originalStages.Count + " stages)";
             if (!barStack)
             {
@@ -1131,7 +1131,7 @@ namespace DynamicStorageMaterials
                 // stages instead of building copies.
                 if (!(AppearanceSettings.IsGeneratedPyramidLayout(choice.Shape)
                     || AppearanceSettings.IsIndependentPileLayout(choice.Shape)) && shapes.TryGetValue(choice.Shape, out string sourceShape)
-                    && sourceShape == originalTemplatePrefab && generic)
+                    && sourceShape == originalTemplatePrefab && usesDefaultModel)
                 {
                     visualShapeStatus = choice.Shape + " layout | " + choice.Model +
                         " model (native, " + originalStages.Count + " stages)";
@@ -1192,19 +1192,18 @@ namespace DynamicStorageMaterials
             // material was cached by CacheSources.
             Material fallback = initialMaterials.Count > 0 ?
                 initialMaterials.Values.FirstOrDefault()?.FirstOrDefault() : null;
-            if (overrideMaterials && AppearanceSettings.MaterialSources.TryGetValue(materialName, out string sourcePrefab2) &&
-                sourceMaterials.TryGetValue(sourcePrefab2, out Material source))
+            if (overrideMaterials && AppearanceSettings.MaterialSources.TryGetValue(materialName, out string materialSourcePrefab) &&
+                sourceMaterials.TryGetValue(materialSourcePrefab, out Material source))
             {
                 fallback = source;
             }
             bool tinted = choice.Tint != "#FFFFFF";
             string finish = NormalizeFinish(choice.Finish);
-            bool material = finish != "As Material";
+            bool hasFinish = finish != "As Material";
             // A material copy is made only when something visible changes: an override material, a
             // non-white tint or a finish. With none of these the renderers keep their shared
             // materials.
-            bool apply = overrideMaterials || tinted || material;
-            if (apply)
+            if (overrideMaterials || tinted || hasFinish)
             {
                 Color color = Color.white;
                 if (tinted) ColorUtility.TryParseHtmlString(choice.Tint, out color);
@@ -1219,23 +1218,23 @@ namespace DynamicStorageMaterials
                 }
                 foreach (MeshRenderer renderer in appearanceRenderers)
                 {
-                    Material[] sourceMaterials = renderer.sharedMaterials;
+                    Material[] rendererMaterials = renderer.sharedMaterials;
                     // At least one slot is filled, so an override material still lands on a
                     // renderer that has no material slots.
-                    int count = Math.Max(1, sourceMaterials != null ? sourceMaterials.Length : 0);
+                    int count = Math.Max(1, rendererMaterials != null ? rendererMaterials.Length : 0);
                     Material[] replaced = new Material[count];
                     bool changedMaterial = false;
                     for (int slot = 0; slot < count; slot++)
                     {
                         Material sourceMaterial = overrideMaterials ? fallback :
-                            sourceMaterials != null && slot < sourceMaterials.Length ? sourceMaterials[slot] : null;
+                            rendererMaterials != null && slot < rendererMaterials.Length ? rendererMaterials[slot] : null;
                         // Slots with no source material are left null rather than filled with a
                         // guess.
                         if (!sourceMaterial) continue;
                         Material renderMaterial = sourceMaterial;
                         // Copies are keyed by source material. All renderers sharing a material
                         // share one tinted copy, which keeps the owned-material count small.
-                        if ((tinted || material) && !replacements.TryGetValue(sourceMaterial, out renderMaterial))
+                        if ((tinted || hasFinish) && !replacements.TryGetValue(sourceMaterial, out renderMaterial))
                         {
                             renderMaterial = new Material(sourceMaterial);
                             ownedMaterials.Add(renderMaterial);
@@ -2201,7 +2200,7 @@ namespace DynamicStorageMaterials
             if (!allStagesRegistered && (string.Equals(shape, "Obsidian", StringComparison.Ordinal) ||
                 string.Equals(shape, "Obsidian - Experimental", StringComparison.Ordinal)))
             {
-                visualRoot.localPosition += Vector3.up * -0.0508f;
+                visualRoot.localPosition += Vector3.up * DynamicStorageMaterialsPlugin.ObsidianVisualGroundOffset;
             }
             // The layout source's own scale is expressed relative to this piece's original scale,
             // so stages sampled from it keep their native size. Zero axes fall back to 1.

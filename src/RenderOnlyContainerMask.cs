@@ -28,7 +28,7 @@ internal sealed class RenderOnlyContainerMask
     /// The per-filter vertex transform that was baked into a copy; Restore applies its inverse to
     /// the effect anchors that were moved with it.
     /// </summary>
-    private readonly Dictionary<MeshFilter, Matrix4x4> effects = new();
+    private readonly Dictionary<MeshFilter, Matrix4x4> bakedTransforms = new();
     private readonly List<Mesh> copies = new();
     private readonly Dictionary<Transform, Pose> poses = new();
 
@@ -47,7 +47,7 @@ internal sealed class RenderOnlyContainerMask
     /// </summary>
     internal void Restore()
     {
-        foreach (var e in effects)
+        foreach (var e in bakedTransforms)
             if (e.Key) MaterialItemEffects.TransformAnchors(e.Key, e.Value.inverse);
         foreach (var p in poses)
             if (p.Key)
@@ -65,7 +65,7 @@ internal sealed class RenderOnlyContainerMask
             if (copy) UnityEngine.Object.Destroy(copy);
         originals.Clear();
         bounds.Clear();
-        effects.Clear();
+        bakedTransforms.Clear();
         copies.Clear();
         poses.Clear();
         Warning = "";
@@ -261,7 +261,7 @@ internal sealed class RenderOnlyContainerMask
                     if (preserveCollisionBounds) copy.bounds = source.bounds;
                     originals.Add(filter, source);
                     bounds.Add(renderer, renderer.localBounds);
-                    effects.Add(filter, transformation);
+                    bakedTransforms.Add(filter, transformation);
                     filter.sharedMesh = copy;
                     renderer.localBounds = recalculated;
                     MaterialItemEffects.TransformAnchors(filter, transformation);

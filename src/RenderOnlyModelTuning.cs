@@ -48,7 +48,7 @@ internal sealed class RenderOnlyModelTuning
             ModelTuning.LayoutNeutral(tuning)) return;
         // If any stage has an unreadable mesh, every stage goes the transform route instead of
         // having its vertices baked, so all stages are handled the same way.
-        bool liveCloneAvailable = stages.Where(s => s)
+        bool anyUnreadableMesh = stages.Where(s => s)
             .SelectMany(s => s.GetComponentsInChildren<MeshFilter>(true))
             .Any(f => f && f.sharedMesh && f.GetComponent<MeshRenderer>() &&
                 !f.sharedMesh.isReadable);
@@ -67,13 +67,13 @@ internal sealed class RenderOnlyModelTuning
                 MeshRenderer renderer = filter.GetComponent<MeshRenderer>();
                 if (!filter.sharedMesh || !renderer) continue;
                 Bounds local = renderer.localBounds;
-                Matrix4x4 world = piece.worldToLocalMatrix * filter.transform.localToWorldMatrix;
+                Matrix4x4 filterToPiece = piece.worldToLocalMatrix * filter.transform.localToWorldMatrix;
                 for (int i = 0; i < 8; i++)
                 {
                     Vector3 corner = local.center + Vector3.Scale(local.extents,
                         new((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1,
                             (i & 4) == 0 ? -1 : 1));
-                    Vector3 point = world.MultiplyPoint3x4(corner);
+                    Vector3 point = filterToPiece.MultiplyPoint3x4(corner);
                     if (!hasBody) { body = new(point, Vector3.zero); hasBody = true; }
                     else body.Encapsulate(point);
                 }
@@ -91,7 +91,7 @@ internal sealed class RenderOnlyModelTuning
             MeshFilter[] filters = stage.GetComponentsInChildren<MeshFilter>(true)
                 .Where(f => f && f.sharedMesh && f.GetComponent<MeshRenderer>() && seen.Add(f))
                 .ToArray();
-            if (liveCloneAvailable)
+            if (anyUnreadableMesh)
             {
                 try
                 {
