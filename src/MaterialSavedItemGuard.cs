@@ -37,14 +37,14 @@ internal static class MaterialSavedItemGuard
       ZNetView s = container.GetComponent<ZNetView>();
       if (!s || !s.IsValid() || s.GetZDO() == null) { warning = "Waiting for saved inventory."; return false; }
       var bytes = s.GetZDO().GetByteArray(ZDOVars.s_items, null);
+      // No stored data in either field means an empty container, which is always loadable. The
+      // clone keeps reading from moving anything the game later reads.
       if (bytes == null || bytes.Length == 0)
       {
         string text = s.GetZDO().GetString(ZDOVars.s_items, "");
-        if (!string.IsNullOrEmpty(text)) return Verify(new ZPackage(text), out warning);
+        return string.IsNullOrEmpty(text) || Verify(new ZPackage(text), out warning);
       }
-      // No stored data in either field means an empty container, which is always loadable. The
-      // clone keeps reading from moving anything the game later reads.
-      return bytes == null || bytes.Length == 0 || Verify(new ZPackage((byte[])bytes.Clone()), out warning);
+      return Verify(new ZPackage((byte[])bytes.Clone()), out warning);
     }
     catch (Exception e) { return Failed(e, out warning); }
   }
